@@ -1,0 +1,56 @@
+using BackupManager.Core.Utils;
+using Microsoft.Data.Sqlite;
+
+namespace BackupManager.Core.Config;
+
+/// <summary>
+/// The one SQLite file that the desktop app and the service share. The schema is made on first open.
+/// </summary>
+public class AppDatabase
+{
+    private static readonly string[] Schema =
+    {
+        "CREATE TABLE IF NOT EXISTS Settings (Id INTEGER PRIMARY KEY CHECK (Id = 1), Json TEXT NOT NULL, UpdatedUtc TEXT NOT NULL)",
+    };
+
+    private readonly object _schemaLock = new();
+    private bool _schemaReady;
+
+    public AppDatabase() : this(AppPaths.DatabaseFile) { }
+
+    public AppDatabase(string path)
+    {
+        Path = path;
+    }
+
+    public string Path { get; }
+
+    /// <summary>An open connection; the caller disposes it.</summary>
+    public SqliteConnection Open()
+    {
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = Path,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+            DefaultTimeout = 30,
+        }.ToString());
+        connection.Open();
+        lock (_schemaLock)
+        {
+            if (!_schemaReady)
+            {
+                Execute(connection, "PRAGMA journal_mode=WAL");
+                foreach (var statement in Schema) Execute(connection, statement);
+                _schemaReady = true;
+            }
+        }
+        return connection;
+    }
+
+    private static void Execute(SqliteConnection connection, string sql)
+    {
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+    }
+}

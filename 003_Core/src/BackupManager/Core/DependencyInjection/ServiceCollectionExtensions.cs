@@ -1,0 +1,24 @@
+using BackupManager.Core.Config;
+using BackupManager.Core.Logging;
+using BackupManager.Core.Models;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BackupManager.Core.DependencyInjection;
+
+public static class ServiceCollectionExtensions
+{
+    /// <summary>Registers the Core services that the service and the desktop app share.</summary>
+    public static IServiceCollection AddBackupManager(this IServiceCollection services, DesktopLogSource source)
+    {
+        AppLog.Source = source;
+        services.AddSingleton<AppDatabase>();
+        // The live settings: loaded once at start, kept in step by the services that save them.
+        services.AddSingleton(sp =>
+        {
+            var settings = new SettingsStore(sp.GetRequiredService<AppDatabase>()).Load();
+            AppLogger.Configure(settings.EnableLogging, settings.LogLevel);
+            return settings;
+        });
+        return services;
+    }
+}
