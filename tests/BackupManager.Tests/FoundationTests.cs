@@ -50,8 +50,9 @@ public class LocTests
     [Fact]
     public void Loc_falls_back_to_the_key_formats_arguments_and_knows_the_direction()
     {
-        Assert.Equal("no.such.key", Loc.T("no.such.key"));
-        Assert.False(Loc.Has("no.such.key"));
+        const string missing = "no.such.key";
+        Assert.Equal(missing, Loc.T(missing));
+        Assert.False(Loc.Has(missing));
         try
         {
             Loc.SetLanguage("fa");
