@@ -11,6 +11,7 @@ public class AppDatabase
     private static readonly string[] Schema =
     {
         "CREATE TABLE IF NOT EXISTS Settings (Id INTEGER PRIMARY KEY CHECK (Id = 1), Json TEXT NOT NULL, UpdatedUtc TEXT NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS License (Id INTEGER PRIMARY KEY CHECK (Id = 1), Code TEXT NOT NULL)",
     };
 
     private readonly object _schemaLock = new();

@@ -1,4 +1,5 @@
 using BackupManager.Core.Config;
+using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,6 +20,7 @@ public static class ServiceCollectionExtensions
             AppLogger.Configure(settings.EnableLogging, settings.LogLevel);
             return settings;
         });
+        services.AddSingleton<LicenseService>();
         return services;
     }
 }
