@@ -237,7 +237,7 @@ namespace BackupManager.WPF.Views
                 // so the login is not accepted.
                 if (LoggedInUser?.MustChangePassword == true)
                 {
-                    var change = new ChangePasswordWindow(_userService, LoggedInUser, forced: true)
+                    var change = new ChangePasswordWindow(_userService, LoggedInUser, isForced: true)
                     {
                         Owner = this
                     };

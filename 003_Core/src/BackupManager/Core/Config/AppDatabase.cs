@@ -11,6 +11,11 @@ public class AppDatabase
     private static readonly string[] Schema =
     {
         "CREATE TABLE IF NOT EXISTS Settings (Id INTEGER PRIMARY KEY CHECK (Id = 1), Json TEXT NOT NULL, UpdatedUtc TEXT NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS Users (Id INTEGER PRIMARY KEY AUTOINCREMENT, Username TEXT NOT NULL UNIQUE COLLATE NOCASE, " +
+            "DisplayName TEXT, PasswordHash TEXT NOT NULL, Role INTEGER NOT NULL, IsActive INTEGER NOT NULL, " +
+            "MustChangePassword INTEGER NOT NULL, LastLoginUtc TEXT, Permissions TEXT NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS ActivityLog (Id INTEGER PRIMARY KEY AUTOINCREMENT, TimestampUtc TEXT NOT NULL, UserId INTEGER, " +
+            "Username TEXT, Action TEXT NOT NULL, Details TEXT, Success INTEGER NOT NULL)",
     };
 
     private readonly object _schemaLock = new();
@@ -47,10 +52,24 @@ public class AppDatabase
         return connection;
     }
 
-    private static void Execute(SqliteConnection connection, string sql)
+    /// <summary>A command with its parameters bound; null values are stored as NULL.</summary>
+    public static SqliteCommand Command(SqliteConnection connection, string sql, params (string Name, object? Value)[] args)
     {
-        using var command = connection.CreateCommand();
+        var command = connection.CreateCommand();
         command.CommandText = sql;
-        command.ExecuteNonQuery();
+        foreach (var (name, value) in args) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return command;
+    }
+
+    public static object? Scalar(SqliteConnection connection, string sql, params (string Name, object? Value)[] args)
+    {
+        using var command = Command(connection, sql, args);
+        return command.ExecuteScalar();
+    }
+
+    public static int Execute(SqliteConnection connection, string sql, params (string Name, object? Value)[] args)
+    {
+        using var command = Command(connection, sql, args);
+        return command.ExecuteNonQuery();
     }
 }

@@ -1,6 +1,7 @@
 using BackupManager.Core.Config;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
+using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Core.DependencyInjection;
@@ -19,6 +20,8 @@ public static class ServiceCollectionExtensions
             AppLogger.Configure(settings.EnableLogging, settings.LogLevel);
             return settings;
         });
+        services.AddSingleton<UserService>();
+        services.AddSingleton<CurrentUserContext>();
         return services;
     }
 }
