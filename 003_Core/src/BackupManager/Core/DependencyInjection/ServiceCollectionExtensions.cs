@@ -2,6 +2,7 @@ using BackupManager.Core.Config;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
+using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Core.DependencyInjection;
@@ -21,6 +22,8 @@ public static class ServiceCollectionExtensions
             return settings;
         });
         services.AddSingleton<LicenseService>();
+        services.AddSingleton<UserService>();
+        services.AddSingleton<CurrentUserContext>();
         return services;
     }
 }
