@@ -91,7 +91,7 @@ public class JobEditViewModel : ViewModelBase
         {
             // Either FTP destination ticks the single FTP checkbox. Save then writes both back, so
             // a list holding only one of them is widened to both on the next save.
-            _uploadFtp = _job.AllowedUploadDestinations.Contains(RemoteDestination.FtpMain)
+            _uploadFtp = _job.AllowedUploadDestinations.Contains(RemoteDestination.Ftp)
                       || _job.AllowedUploadDestinations.Contains(RemoteDestination.FtpRetention);
             _uploadShare = _job.AllowedUploadDestinations.Contains(RemoteDestination.Share);
             _uploadCompanyCloud = _job.AllowedUploadDestinations.Contains(RemoteDestination.CompanyCloud);
@@ -1318,7 +1318,7 @@ public class JobEditViewModel : ViewModelBase
             var __dsts = new List<RemoteDestination>();
             // One FTP checkbox stands for both FtpMain and FtpRetention. Both are written here,
             // and the constructor ticks the box if either one is present.
-            if (UploadFtp) { __dsts.Add(RemoteDestination.FtpMain); __dsts.Add(RemoteDestination.FtpRetention); }
+            if (UploadFtp) { __dsts.Add(RemoteDestination.Ftp); __dsts.Add(RemoteDestination.FtpRetention); }
             if (UploadShare) __dsts.Add(RemoteDestination.Share);
             if (UploadCompanyCloud) __dsts.Add(RemoteDestination.CompanyCloud);
             if (UploadPrivateCloud) __dsts.Add(RemoteDestination.PrivateCloud);

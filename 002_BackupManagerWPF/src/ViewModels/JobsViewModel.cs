@@ -188,7 +188,7 @@ public class JobsViewModel : ViewModelBase
                 AppMessageBox.Show(Loc.T("jobs.type_not_licensed"), Loc.T("jobs.license_limit_title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (job.JobType == JobType.Sql && !LicenseEnforcement.IsSqlBackupTypeAllowed(lic, job.BackupType))
+            if (job.JobType == JobType.Database && !LicenseEnforcement.IsSqlBackupTypeAllowed(lic, job.BackupType))
             {
                 AppMessageBox.Show(Loc.T("jobs.sql_type_not_licensed"), Loc.T("jobs.license_limit_title"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;

@@ -230,7 +230,7 @@ public class RestoreViewModel : ViewModelBase
         // Only single-database jobs with a database name are listed. Matching is case-insensitive,
         // and the first job in store order wins.
         foreach (var job in jobs.Where(j =>
-            j.JobType == JobType.SingleDatabase && !string.IsNullOrWhiteSpace(j.Database?.Database)))
+            j.JobType == JobType.Database && !string.IsNullOrWhiteSpace(j.Database?.Database)))
         {
             // List each server/database pair only once.
             if (!DatabaseJobs.Any(x => string.Equals(x.Database.Server, job.Database.Server, StringComparison.OrdinalIgnoreCase)

@@ -1,6 +1,9 @@
 using BackupManager.Core.Config;
+using BackupManager.Core.History;
+using BackupManager.Core.Interfaces;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
+using BackupManager.Core.Monitoring;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Core.DependencyInjection;
@@ -19,6 +22,9 @@ public static class ServiceCollectionExtensions
             AppLogger.Configure(settings.EnableLogging, settings.LogLevel);
             return settings;
         });
+        services.AddSingleton<IJobStore, JobStore>();
+        services.AddSingleton<HistoryStore>();
+        services.AddSingleton<RunStatusStore>();
         return services;
     }
 }
