@@ -17,6 +17,10 @@ public class AppDatabase
             "MustChangePassword INTEGER NOT NULL, LastLoginUtc TEXT, Permissions TEXT NOT NULL)",
         "CREATE TABLE IF NOT EXISTS ActivityLog (Id INTEGER PRIMARY KEY AUTOINCREMENT, TimestampUtc TEXT NOT NULL, UserId INTEGER, " +
             "Username TEXT, Action TEXT NOT NULL, Details TEXT, Success INTEGER NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS Jobs (Id TEXT PRIMARY KEY, Json TEXT NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS History (Id INTEGER PRIMARY KEY AUTOINCREMENT, StartTicks INTEGER NOT NULL, Json TEXT NOT NULL)",
+        "CREATE INDEX IF NOT EXISTS IX_History_Start ON History (StartTicks)",
+        "CREATE TABLE IF NOT EXISTS Runs (RunId TEXT PRIMARY KEY, Active INTEGER NOT NULL, StartedTicks INTEGER NOT NULL, UpdatedTicks INTEGER NOT NULL, Command INTEGER, Json TEXT NOT NULL)",
     };
 
     private readonly object _schemaLock = new();

@@ -1,7 +1,10 @@
 using BackupManager.Core.Config;
+using BackupManager.Core.History;
+using BackupManager.Core.Interfaces;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
+using BackupManager.Core.Monitoring;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -24,6 +27,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<LicenseService>();
         services.AddSingleton<UserService>();
         services.AddSingleton<CurrentUserContext>();
+        services.AddSingleton<IJobStore, JobStore>();
+        services.AddSingleton<HistoryStore>();
+        services.AddSingleton<RunStatusStore>();
         return services;
     }
 }
