@@ -18,8 +18,7 @@ public class JobStore : IJobStore
     {
         var jobs = new List<BackupJob>();
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Json FROM Jobs ORDER BY rowid";
+        using var command = AppDatabase.Command(connection, "SELECT Json FROM Jobs ORDER BY rowid");
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
@@ -39,10 +38,6 @@ public class JobStore : IJobStore
     private Task Execute(string sql, Guid id, string? json) => Task.Run(() =>
     {
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.Parameters.AddWithValue("$id", id.ToString());
-        if (json is not null) command.Parameters.AddWithValue("$json", json);
-        command.ExecuteNonQuery();
+        AppDatabase.Execute(connection, sql, ("$id", id.ToString()), ("$json", json));
     });
 }

@@ -21,9 +21,7 @@ public class SettingsStore
         try
         {
             using var connection = _database.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = "SELECT Json FROM Settings WHERE Id = 1";
-            if (command.ExecuteScalar() is string json)
+            if (AppDatabase.Scalar(connection, "SELECT Json FROM Settings WHERE Id = 1") is string json)
             {
                 return JsonSerializer.Deserialize<AppSettings>(json, JsonOptions) ?? new AppSettings();
             }
@@ -53,12 +51,9 @@ public class SettingsStore
     {
         var json = JsonSerializer.Serialize(settings, JsonOptions);
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText =
+        AppDatabase.Execute(connection,
             "INSERT INTO Settings (Id, Json, UpdatedUtc) VALUES (1, $json, $updated) " +
-            "ON CONFLICT(Id) DO UPDATE SET Json = excluded.Json, UpdatedUtc = excluded.UpdatedUtc";
-        command.Parameters.AddWithValue("$json", json);
-        command.Parameters.AddWithValue("$updated", DateTime.UtcNow.ToString("O"));
-        command.ExecuteNonQuery();
+            "ON CONFLICT(Id) DO UPDATE SET Json = excluded.Json, UpdatedUtc = excluded.UpdatedUtc",
+            ("$json", json), ("$updated", DateTime.UtcNow.ToString("O")));
     }
 }

@@ -17,11 +17,8 @@ public class HistoryStore
     public void Add(BackupHistory record)
     {
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "INSERT INTO History (StartTicks, Json) VALUES ($start, $json)";
-        command.Parameters.AddWithValue("$start", record.StartTime.Ticks);
-        command.Parameters.AddWithValue("$json", JsonSerializer.Serialize(record));
-        command.ExecuteNonQuery();
+        AppDatabase.Execute(connection, "INSERT INTO History (StartTicks, Json) VALUES ($start, $json)",
+            ("$start", record.StartTime.Ticks), ("$json", JsonSerializer.Serialize(record)));
     }
 
     /// <summary>The newest <paramref name="count"/> runs, newest first.</summary>
@@ -29,9 +26,7 @@ public class HistoryStore
     {
         var list = new List<BackupHistory>();
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT Json FROM History ORDER BY StartTicks DESC, Id DESC LIMIT $count";
-        command.Parameters.AddWithValue("$count", count);
+        using var command = AppDatabase.Command(connection, "SELECT Json FROM History ORDER BY StartTicks DESC, Id DESC LIMIT $count", ("$count", count));
         using var reader = command.ExecuteReader();
         while (reader.Read()) list.Add(JsonSerializer.Deserialize<BackupHistory>(reader.GetString(0))!);
         return list;
@@ -46,9 +41,6 @@ public class HistoryStore
     private int CountSince(DateTime localStart)
     {
         using var connection = _database.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT COUNT(*) FROM History WHERE StartTicks >= $since";
-        command.Parameters.AddWithValue("$since", localStart.Ticks);
-        return Convert.ToInt32(command.ExecuteScalar());
+        return Convert.ToInt32(AppDatabase.Scalar(connection, "SELECT COUNT(*) FROM History WHERE StartTicks >= $since", ("$since", localStart.Ticks)));
     }
 }

@@ -53,11 +53,7 @@ public class RunStatusStore
     public void SendCommand(Guid runId, RunCommand command)
     {
         using var connection = _database.Open();
-        using var sql = connection.CreateCommand();
-        sql.CommandText = "UPDATE Runs SET Command = $command WHERE RunId = $id";
-        sql.Parameters.AddWithValue("$command", (int)command);
-        sql.Parameters.AddWithValue("$id", runId.ToString());
-        sql.ExecuteNonQuery();
+        AppDatabase.Execute(connection, "UPDATE Runs SET Command = $command WHERE RunId = $id", ("$command", (int)command), ("$id", runId.ToString()));
     }
 
     /// <summary>The runner's read of its pending command; each command is returned once.</summary>
@@ -65,9 +61,7 @@ public class RunStatusStore
     {
         using var connection = _database.Open();
         using var transaction = connection.BeginTransaction();
-        using var sql = connection.CreateCommand();
-        sql.CommandText = "SELECT Command FROM Runs WHERE RunId = $id";
-        sql.Parameters.AddWithValue("$id", runId.ToString());
+        using var sql = AppDatabase.Command(connection, "SELECT Command FROM Runs WHERE RunId = $id", ("$id", runId.ToString()));
         if (sql.ExecuteScalar() is not long command) return null;
         sql.CommandText = "UPDATE Runs SET Command = NULL WHERE RunId = $id";
         sql.ExecuteNonQuery();
@@ -79,23 +73,15 @@ public class RunStatusStore
     {
         run.UpdatedUtc = DateTime.UtcNow;
         using var connection = _database.Open();
-        using var sql = connection.CreateCommand();
-        sql.CommandText = statement;
-        sql.Parameters.AddWithValue("$id", run.RunId.ToString());
-        sql.Parameters.AddWithValue("$active", run.IsActive);
-        sql.Parameters.AddWithValue("$started", run.StartedUtc.Ticks);
-        sql.Parameters.AddWithValue("$updated", run.UpdatedUtc.Ticks);
-        sql.Parameters.AddWithValue("$json", JsonSerializer.Serialize(run));
-        sql.ExecuteNonQuery();
+        AppDatabase.Execute(connection, statement, ("$id", run.RunId.ToString()), ("$active", run.IsActive),
+            ("$started", run.StartedUtc.Ticks), ("$updated", run.UpdatedUtc.Ticks), ("$json", JsonSerializer.Serialize(run)));
     }
 
     private List<RunSnapshot> Read(string where, DateTime since)
     {
         var runs = new List<RunSnapshot>();
         using var connection = _database.Open();
-        using var sql = connection.CreateCommand();
-        sql.CommandText = $"SELECT Json FROM Runs WHERE {where} ORDER BY StartedTicks DESC";
-        sql.Parameters.AddWithValue("$since", since.Ticks);
+        using var sql = AppDatabase.Command(connection, $"SELECT Json FROM Runs WHERE {where} ORDER BY StartedTicks DESC", ("$since", since.Ticks));
         using var reader = sql.ExecuteReader();
         var staleBefore = DateTime.UtcNow - StaleAfter;
         while (reader.Read())
