@@ -610,7 +610,7 @@ public class SettingsViewModel : ViewModelBase
         catch (Exception ex)
         {
             StatusMessage = Loc.T("settings.saved_failed") + ex.Message;
-            AppMessageBox.Show(Loc.T("settings.saved_failed") + ex.Message, Loc.T("settings.saved_ok"), MessageBoxButton.OK, MessageBoxImage.Error);
+            AppMessageBox.Show(Loc.T("settings.saved_failed") + ex.Message, Loc.T("common.error"), MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         AppLogger.Configure(toSave.EnableLogging, toSave.LogLevel);
