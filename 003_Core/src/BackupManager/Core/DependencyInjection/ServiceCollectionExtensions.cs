@@ -5,6 +5,7 @@ using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Panel;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -30,6 +31,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IJobStore, JobStore>();
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
+        services.AddSingleton<PanelApiClient>();
         return services;
     }
 }
