@@ -65,6 +65,7 @@ public class PanelApiClient
     public async Task<bool> SaveBackupPasswordAsync(string licenseKey, string hardwareId, string password) =>
         (await PostAsync(_settings.PanelApi.BaseUrl, "api/backup-password", new { licenseKey, hardwareId, password })).Ok;
 
+    /// <summary>Sends the user's feedback (kind, subject, message, contact) to the panel.</summary>
     public async Task<PanelResult> SubmitFeedbackAsync(string licenseKey, string hardwareId, string kind, string subject, string message, string contact)
     {
         var answer = await PostAsync(_settings.PanelApi.BaseUrl, "api/feedback", new { licenseKey, hardwareId, kind, subject, message, contact });
@@ -129,7 +130,7 @@ public class PanelApiClient
             using var response = await _http.SendAsync(request, cts.Token);
             var text = await response.Content.ReadAsStringAsync(cts.Token);
             JsonElement body = default;
-            try { body = JsonDocument.Parse(text).RootElement.Clone(); }
+            try { using var document = JsonDocument.Parse(text); body = document.RootElement.Clone(); }
             catch (JsonException) { }
             return response.IsSuccessStatusCode
                 ? new Answer(true, body, "")
