@@ -21,6 +21,7 @@ public class AppDatabase
         "CREATE TABLE IF NOT EXISTS History (Id INTEGER PRIMARY KEY AUTOINCREMENT, StartTicks INTEGER NOT NULL, Json TEXT NOT NULL)",
         "CREATE INDEX IF NOT EXISTS IX_History_Start ON History (StartTicks)",
         "CREATE TABLE IF NOT EXISTS Runs (RunId TEXT PRIMARY KEY, Active INTEGER NOT NULL, StartedTicks INTEGER NOT NULL, UpdatedTicks INTEGER NOT NULL, Command INTEGER, Json TEXT NOT NULL)",
+        "CREATE TABLE IF NOT EXISTS BotConfig (Id INTEGER PRIMARY KEY CHECK (Id = 1), Json TEXT NOT NULL, UpdatedUtc TEXT NOT NULL)",
     };
 
     private readonly object _schemaLock = new();

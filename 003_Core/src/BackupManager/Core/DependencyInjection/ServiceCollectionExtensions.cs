@@ -5,8 +5,11 @@ using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Notifications;
+using BackupManager.Core.Panel;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -30,6 +33,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IJobStore, JobStore>();
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
+        services.TryAddSingleton<PanelApiClient>();
+        services.AddSingleton<NotificationConfigService>();
+        services.AddSingleton<NotificationService>();
         return services;
     }
 }

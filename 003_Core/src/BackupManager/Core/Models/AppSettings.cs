@@ -148,6 +148,8 @@ public class TelegramSettings
 {
     public bool Enabled { get; set; }
     public string BotToken { get; set; } = "";
+    /// <summary>The Bot API base; a test points it at the stand-in.</summary>
+    public string ApiBaseUrl { get; set; } = "https://api.telegram.org";
     public List<string> ChatIds { get; set; } = new();
 }
 
