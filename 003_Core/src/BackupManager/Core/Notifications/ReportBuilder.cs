@@ -15,6 +15,11 @@ public static partial class ReportBuilder
     [GeneratedRegex(@"\{(\w+)\}")]
     private static partial Regex Token();
 
+    /// <summary>A face with Persian letters: Windows' own, else DejaVu Sans, else whatever Skia offers.</summary>
+    private static readonly Lazy<SKTypeface> Face = new(() =>
+        new[] { "Segoe UI", "Tahoma", "DejaVu Sans" }.Select(f => SKTypeface.FromFamilyName(f)).FirstOrDefault(t => t?.ContainsGlyph('ب') == true)
+        ?? SKFontManager.Default.MatchCharacter('ب') ?? SKTypeface.Default);
+
     public static string PreviewBackupReport(string template, bool success, string centerCode, string centerName) =>
         BackupReport(template, SampleRun(success), centerCode, centerName);
 
@@ -105,18 +110,19 @@ public static partial class ReportBuilder
     {
         const int width = 760, pad = 28, head = 84, line = 34;
         var rtl = Loc.IsRtl;
+        var typeface = Face.Value;
+        using var shaper = new SKShaper(typeface);
+        using var titleFont = new SKFont(typeface, 30);
+        using var font = new SKFont(typeface, 20);
         var rows = names.Where(n => n != "Status" && values[n].Length > 0)
-            .SelectMany(n => values[n].Split('\n').Select((v, i) => (Label: i == 0 ? NotificationPlaceholders.Label(n) : "", Value: v)))
+            .SelectMany(n => values[n].Split('\n').SelectMany(v => Wrap(v, font, width - 2 * pad - 220))
+                .Select((v, i) => (Label: i == 0 ? NotificationPlaceholders.Label(n) : "", Value: v)))
             .ToList();
         var height = head + pad + rows.Count * line + pad;
         using var surface = SKSurface.Create(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul));
         if (surface is null) return null;
         var canvas = surface.Canvas;
         canvas.Clear(SKColors.White);
-        using var typeface = SKFontManager.Default.MatchCharacter('ب') ?? SKTypeface.Default;
-        using var shaper = new SKShaper(typeface);
-        using var titleFont = new SKFont(typeface, 30);
-        using var font = new SKFont(typeface, 20);
         using var paint = new SKPaint { IsAntialias = true, Color = success ? new SKColor(0x2E, 0x7D, 0x32) : new SKColor(0xC6, 0x28, 0x28) };
         canvas.DrawRect(0, 0, width, head, paint);
         paint.Color = SKColors.White;
@@ -133,6 +139,19 @@ public static partial class ReportBuilder
         using var image = surface.Snapshot();
         using var png = image.Encode(SKEncodedImageFormat.Png, 100);
         return png?.ToArray();
+    }
+
+    /// <summary>Breaks a value at spaces into lines no wider than <paramref name="max"/>.</summary>
+    private static IEnumerable<string> Wrap(string text, SKFont font, float max)
+    {
+        var current = "";
+        foreach (var word in text.Split(' '))
+        {
+            var next = current.Length == 0 ? word : current + " " + word;
+            if (current.Length > 0 && font.MeasureText(next) > max) { yield return current; current = word; }
+            else current = next;
+        }
+        yield return current;
     }
 
     private static void Text(SKCanvas canvas, SKShaper shaper, string text, float x, float y, bool rtl, SKFont font, SKPaint paint) =>
