@@ -8,6 +8,8 @@ public sealed class StandInServer : IAsyncDisposable
     public static readonly Dictionary<string, Action<WebApplication, string>> Hosts = new(StringComparer.OrdinalIgnoreCase)
     {
         ["panel"] = PanelStandIn.Map,
+        ["bots"] = BotStandIn.Map,
+        ["webhook"] = WebhookStandIn.Map,
     };
 
     private readonly WebApplication _app;

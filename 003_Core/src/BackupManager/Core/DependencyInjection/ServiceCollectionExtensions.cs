@@ -5,6 +5,7 @@ using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Notifications;
 using BackupManager.Core.Panel;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
@@ -32,6 +33,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
         services.AddSingleton<PanelApiClient>();
+        services.AddSingleton<NotificationConfigService>();
+        services.AddSingleton<NotificationService>();
         return services;
     }
 }
