@@ -1,3 +1,4 @@
+using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
 using BackupManager.Core.History;
 using BackupManager.Core.Interfaces;
@@ -5,8 +6,11 @@ using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
+using BackupManager.Core.VmBackup;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -30,6 +34,13 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IJobStore, JobStore>();
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
+        services.TryAddSingleton<ArchiveService>();
+        services.TryAddSingleton<RemoteUploadService>();
+        services.AddSingleton<VmBackupRunner>();
+        services.AddSingleton<VmBackupService>();
+        services.AddSingleton<VmInventoryStore>();
+        services.AddSingleton<VmBackupScheduler>();
+        services.AddSingleton<VmInventoryRefresher>();
         return services;
     }
 }
