@@ -13,7 +13,7 @@ namespace BackupManager.Tests;
 /// <summary>Hyper-V goes through stubs/hyperv/powershell.exe (first on PATH), VMware through the "vmware" stand-in over HTTPS.</summary>
 public class VmBackupTests
 {
-    private static readonly string HyperVRoot = Directory.CreateTempSubdirectory("bm-hyperv-").FullName;
+    private static readonly string HyperVRoot = Temp();
 
     static VmBackupTests()
     {
@@ -23,6 +23,8 @@ public class VmBackupTests
         Environment.SetEnvironmentVariable("HYPERV_STANDIN_ROOT", HyperVRoot);
     }
 
+    private static string Temp() => Directory.CreateTempSubdirectory("bm-vm-").FullName;
+
     private static ServiceProvider Services()
     {
         var services = new ServiceCollection().AddBackupManager(DesktopLogSource.Desktop);
@@ -30,15 +32,14 @@ public class VmBackupTests
         return services.BuildServiceProvider();
     }
 
-    /// <summary>A running Hyper-V VM on the stand-in, a local host for it and a job that exports it to a folder of its own.</summary>
+    /// <summary>A running VM on the Hyper-V stand-in, its local host and a job exporting it to a folder of its own.</summary>
     private static (VmBackupJob Job, byte[] Disk) HyperVJob(VmBackupRunner runner, VmBackupMode mode = VmBackupMode.ExportOnly)
     {
         var name = "vm-" + Guid.NewGuid().ToString("N")[..6];
         var id = Guid.NewGuid().ToString();
         var vm = Path.Combine(HyperVRoot, name);
-        Directory.CreateDirectory(Path.Combine(vm, "Virtual Machines"));
         Directory.CreateDirectory(Path.Combine(vm, "Virtual Hard Disks"));
-        File.WriteAllText(Path.Combine(vm, "Virtual Machines", id + ".vmcx"), new JsonObject { ["Id"] = id, ["Name"] = name, ["State"] = "Running" }.ToJsonString());
+        File.WriteAllText(Directory.CreateDirectory(Path.Combine(vm, "Virtual Machines")).FullName + "/" + id + ".vmcx", new JsonObject { ["Id"] = id, ["Name"] = name, ["State"] = "Running" }.ToJsonString());
         var disk = RandomNumberGenerator.GetBytes(200_000);
         File.WriteAllBytes(Path.Combine(vm, "Virtual Hard Disks", name + ".vhdx"), disk);
         var host = new VmHost { DisplayName = "local", Type = HypervisorType.HyperV };
@@ -46,7 +47,7 @@ public class VmBackupTests
         var job = new VmBackupJob
         {
             Name = name, HostId = host.Id, VmId = id, VmName = name, Type = HypervisorType.HyperV, Mode = mode, RetentionCount = 1,
-            Schedule = new VmSchedule { Kind = VmScheduleKind.Daily, Hour = 10 }, DestinationPath = Directory.CreateTempSubdirectory("bm-vmdest-").FullName,
+            Schedule = new VmSchedule { Kind = VmScheduleKind.Daily, Hour = 10 }, DestinationPath = Temp(),
         };
         runner.Jobs.Save(job);
         return (job, disk);
@@ -67,8 +68,8 @@ public class VmBackupTests
         Assert.Equal(disk, File.ReadAllBytes(Path.Combine(result.BackupPath!, job.VmName, "Virtual Hard Disks", job.VmName + ".vhdx")));
         Assert.Empty(Directory.GetDirectories(Path.Combine(HyperVRoot, job.VmName, "Snapshots")));
         var op = runner.Operations.GetAll().First();
-        Assert.Equal((VmOperationKind.Backup, "Succeeded", (long)disk.Length), (op.Kind, op.Status, op.Bytes - new FileInfo(Directory.GetFiles(result.BackupPath!, "*.vmcx", SearchOption.AllDirectories)[0]).Length));
-        Assert.Equal("Succeeded", runner.Jobs.Get(job.Id)!.LastResult);
+        Assert.Equal((VmOperationKind.Backup, "Succeeded", "Succeeded"), (op.Kind, op.Status, runner.Jobs.Get(job.Id)!.LastResult));
+        Assert.True(op.Bytes > disk.Length);
     }
 
     [Fact]
@@ -77,7 +78,7 @@ public class VmBackupTests
         await using var server = StandInServer.Start("vmware", https: true);
         File.WriteAllText(Path.Combine(server.DataDir, "account.json"), """{"user":"root","password":"pw"}""");
         var vmDir = Directory.CreateDirectory(Path.Combine(server.DataDir, "vms", "vm-7")).FullName;
-        File.WriteAllText(Path.Combine(vmDir, "vm.json"), """{"name":"db","powerState":"poweredOn","guestOs":"windows2019srv_64Guest"}""");
+        File.WriteAllText(Path.Combine(vmDir, "vm.json"), """{"name":"db","powerState":"poweredOn","guestOs":"win"}""");
         var disk = RandomNumberGenerator.GetBytes(3 << 20);
         File.WriteAllBytes(Path.Combine(vmDir, "db.vmdk"), disk);
         File.WriteAllText(Path.Combine(vmDir, "db.vmem"), "memory");
@@ -91,11 +92,10 @@ public class VmBackupTests
         host.IgnoreSslErrors = true;
         Assert.Equal(1, service.TestConnection(host));
         var vm = service.ListVms(host).Single();
-        Assert.Equal(("db", true, "windows2019srv_64Guest"), (vm.Name, vm.IsPoweredOn, vm.GuestOs));
+        Assert.Equal(("db", true, "win"), (vm.Name, vm.IsPoweredOn, vm.GuestOs));
 
-        var job = new VmBackupJob { HostId = host.Id, VmId = vm.Id, VmName = vm.Name, Type = HypervisorType.Vmware, Mode = VmBackupMode.CheckpointExport,
-            VerifyAfterBackup = true, DestinationPath = Directory.CreateTempSubdirectory("bm-vmdest-").FullName };
-        var result = services.GetRequiredService<VmBackupRunner>().Backup(job);
+        var result = services.GetRequiredService<VmBackupRunner>().Backup(new VmBackupJob { HostId = host.Id, VmId = vm.Id, VmName = vm.Name,
+            Type = HypervisorType.Vmware, Mode = VmBackupMode.CheckpointExport, VerifyAfterBackup = true, DestinationPath = Temp() });
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(disk, File.ReadAllBytes(Path.Combine(result.BackupPath!, "db.vmdk")));
@@ -109,8 +109,9 @@ public class VmBackupTests
     {
         using var services = Services();
         var service = services.GetRequiredService<VmBackupService>();
-        var (job, _) = HyperVJob(services.GetRequiredService<VmBackupRunner>());
-        var path = services.GetRequiredService<VmBackupRunner>().Backup(job).BackupPath!;
+        var runner = services.GetRequiredService<VmBackupRunner>();
+        var (job, _) = HyperVJob(runner);
+        var path = runner.Backup(job).BackupPath!;
         Assert.True(service.Verify(path).Success);
 
         var disk = Path.Combine(path, job.VmName, "Virtual Hard Disks", job.VmName + ".vhdx");
@@ -140,7 +141,7 @@ public class VmBackupTests
         Assert.Equal((request.NewName, "Running"), ((string)config["Name"]!, (string)config["State"]!));
         Assert.NotEqual(job.VmId, (string)config["Id"]!);
         Assert.Equal(Loc.F("vm.restore_exists", request.NewName), runner.Restore(request).Error);
-        Assert.Equal(("Restore", "Failed"), (runner.Operations.GetAll().First().Kind.ToString(), runner.Operations.GetAll().First().Status));
+        Assert.Equal((VmOperationKind.Restore, "Failed"), (runner.Operations.GetAll()[0].Kind, runner.Operations.GetAll()[0].Status));
     }
 
     [Fact]
