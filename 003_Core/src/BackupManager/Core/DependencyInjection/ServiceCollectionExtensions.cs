@@ -1,3 +1,4 @@
+using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
 using BackupManager.Core.History;
 using BackupManager.Core.Interfaces;
@@ -7,8 +8,11 @@ using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
 using BackupManager.Core.Notifications;
 using BackupManager.Core.Panel;
+using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
+using BackupManager.Core.VmBackup;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -35,6 +39,13 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<PanelApiClient>();
         services.AddSingleton<NotificationConfigService>();
         services.AddSingleton<NotificationService>();
+        services.TryAddSingleton<ArchiveService>();
+        services.TryAddSingleton<RemoteUploadService>();
+        services.AddSingleton<VmBackupRunner>();
+        services.AddSingleton<VmBackupService>();
+        services.AddSingleton<VmInventoryStore>();
+        services.AddSingleton<VmBackupScheduler>();
+        services.AddSingleton<VmInventoryRefresher>();
         return services;
     }
 }
