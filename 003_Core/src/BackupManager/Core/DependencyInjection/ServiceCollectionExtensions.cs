@@ -1,12 +1,17 @@
+using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
+using BackupManager.Core.Engine;
 using BackupManager.Core.History;
 using BackupManager.Core.Interfaces;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Notifications;
+using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -30,6 +35,11 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IJobStore, JobStore>();
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
+        services.AddSingleton<ArchiveService>();
+        services.TryAddSingleton<RemoteUploadService>();
+        services.TryAddSingleton<NotificationService>();
+        services.AddSingleton<JobRunner>();
+        services.AddSingleton<JobHost>();
         return services;
     }
 }
