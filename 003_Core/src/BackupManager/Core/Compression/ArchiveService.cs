@@ -28,11 +28,7 @@ public class ArchiveService
         IReadOnlyList<string> files = new[] { sourcePath };
         if (c.Enabled || !isFile)
         {
-            var sevenZ = c.Enabled && string.Equals(c.Format, "7z", StringComparison.OrdinalIgnoreCase);
-            var password = c.Enabled && c.PasswordProtected && c.Password.Length > 0 ? c.Password : null;
-            var size = isFile ? new FileInfo(sourcePath).Length
-                : Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
-            var split = c.Enabled && c.SplitEnabled && size > c.SplitThresholdMb * 1024L * 1024;
+            var (sevenZ, password, split, size) = Plan(sourcePath, isFile);
             var level = c.Enabled ? Math.Clamp(c.Level, 0, 9) : 0;
             var archive = Path.Combine(outputFolder, baseName + (sevenZ ? ".7z" : ".zip"));
             try
@@ -88,6 +84,24 @@ public class ArchiveService
         else decrypted.Remove(first);
         foreach (var file in decrypted) File.Delete(file);
         return Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories);
+    }
+
+    /// <summary>Whether <see cref="CreateAsync"/> makes this source's archive with 7z (which cannot be paused mid-way).</summary>
+    public bool UsesSevenZip(string sourcePath)
+    {
+        if (!_settings.Compression.Enabled) return false;
+        var (sevenZ, password, split, _) = Plan(sourcePath, File.Exists(sourcePath));
+        return sevenZ || password is not null || split;
+    }
+
+    private (bool SevenZ, string? Password, bool Split, long Size) Plan(string sourcePath, bool isFile)
+    {
+        var c = _settings.Compression;
+        var size = isFile ? new FileInfo(sourcePath).Length
+            : Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+        return (c.Enabled && string.Equals(c.Format, "7z", StringComparison.OrdinalIgnoreCase),
+            c.Enabled && c.PasswordProtected && c.Password.Length > 0 ? c.Password : null,
+            c.Enabled && c.SplitEnabled && size > c.SplitThresholdMb * 1024L * 1024, size);
     }
 
     private static IReadOnlyList<string> Parts(string archive) => File.Exists(archive) ? new[] { archive }

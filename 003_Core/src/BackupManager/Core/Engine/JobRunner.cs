@@ -140,7 +140,7 @@ public class JobRunner
         if (bak is not null) control.Run.BytesTotal = new FileInfo(bak).Length;
 
         attempt.Stage = "COMPRESS";
-        control.Phase(RunPhase.Compressing);
+        control.Phase(RunPhase.Compressing, canPause: !_archive.UsesSevenZip(source));
         var archive = await _archive.CreateAsync(source, target, stem, control, ct);
         attempt.Created.Clear();
         if (bak is not null && job.Retention.DeleteBakAfterZip && !archive.Contains(bak) && File.Exists(bak)) File.Delete(bak);
