@@ -1,4 +1,3 @@
-using System.Data.Common;
 using System.IO.Compression;
 using BackupManager.Core.Compression;
 using BackupManager.Core.DependencyInjection;
