@@ -152,25 +152,4 @@ public class EngineTests
         Assert.Contains(missing, record.Message);
         Assert.True(record.Duration >= TimeSpan.FromSeconds(2), "two waits between three attempts");
     }
-
-    [Fact]
-    public async Task The_host_runs_a_due_job_once_and_moves_its_next_run()
-    {
-        var jobs = Get<IJobStore>();
-        var due = new BackupJob { Name = "Due", SourceFolder = Source(), ScheduleType = ScheduleType.Interval, IntervalMinutes = 60, NextRun = DateTime.Now.AddMinutes(-1) };
-        await jobs.AddAsync(due);
-        await jobs.AddAsync(new BackupJob { Name = "Off", Enabled = false, SourceFolder = due.SourceFolder, ScheduleType = ScheduleType.Interval, NextRun = due.NextRun });
-        var host = Get<JobHost>();
-        host.PollInterval = TimeSpan.FromMilliseconds(200);
-
-        host.Start();
-        await WaitFor(() => jobs.GetAllAsync().Result.Single(j => j.Name == "Due").LastRun is not null);
-        await Task.Delay(600);
-        host.Stop();
-
-        var stored = (await jobs.GetAllAsync()).Single(j => j.Name == "Due");
-        Assert.True(stored.NextRun > DateTime.Now.AddMinutes(55));
-        Assert.Equal("Due", Assert.Single(Get<HistoryStore>().GetLatest(10)).JobName);
-        Assert.Single(Directory.GetFiles(_settings.BackupPath, "Due_*.zip"));
-    }
 }

@@ -70,6 +70,7 @@ public class LocTests
     }
 }
 
+[Collection("AppLog")]
 public class SealedLogTests
 {
     private static RSA OwnerKey()
