@@ -496,19 +496,10 @@ public class RestoreViewModel : ViewModelBase
 }
 
 /// <summary>
-/// One step of a run with its current state. Items start as "pending".
+/// One step of a run; the rest of the type is in RunItemViewModel.cs.
 /// </summary>
-public sealed class RunStepItem : ViewModelBase
+public sealed partial class RunStepItem
 {
-    private string _state = "pending";
-
-    public RunStepItem(Core.Monitoring.RunPhase phase, string text)
-    {
-        Phase = phase;
-        Text = text;
-    }
-
-    public Core.Monitoring.RunPhase Phase { get; }
-    public string Text { get; }
-    public string State { get => _state; set => SetProperty(ref _state, value); }
+    /// <summary>The step's text, the same as its label.</summary>
+    public string Text => Label;
 }

@@ -15,7 +15,7 @@ namespace BackupManager.WPF.ViewModels;
 /// a string) so the XAML can bind the "done/current/pending" state and the
 /// accent color together off a single typed collection.
 /// </summary>
-public sealed class RunStepItem : ViewModelBase
+public sealed partial class RunStepItem : ViewModelBase
 {
     /// <summary>
     /// One of "done", "current", "failed" or "pending"; the XAML matches on these exact strings, so
