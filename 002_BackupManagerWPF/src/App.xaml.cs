@@ -1,4 +1,5 @@
 using System.Windows;
+using BackupManager.Core.Config;
 using BackupManager.Core.DependencyInjection;
 using BackupManager.Core.Interfaces;
 using BackupManager.Core.Logging;
@@ -29,6 +30,7 @@ public partial class App : Application
         var services = new ServiceCollection();
         services.AddBackupManager(DesktopLogSource.Desktop);
         services.AddSingleton<ISettingsService, JsonSettingsService>();
+        services.AddSingleton<SettingsStore>();
         services.AddSingleton<OwnerAccess>();
         services.AddSingleton<LogFileReader>();
         services.AddSingleton<StorageTargetSettingsService>();
