@@ -1,5 +1,6 @@
 using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
+using BackupManager.Core.Engine;
 using BackupManager.Core.History;
 using BackupManager.Core.Interfaces;
 using BackupManager.Core.Licensing;
@@ -39,7 +40,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<PanelApiClient>();
         services.AddSingleton<NotificationConfigService>();
         services.AddSingleton<NotificationService>();
-        services.TryAddSingleton<ArchiveService>();
+        services.AddSingleton<ArchiveService>();
+        services.AddSingleton<JobRunner>();
+        services.AddSingleton<JobHost>();
         services.TryAddSingleton<RemoteUploadService>();
         services.AddSingleton<VmBackupRunner>();
         services.AddSingleton<VmBackupService>();
