@@ -1,4 +1,10 @@
+using BackupManager.Core.DependencyInjection;
+using BackupManager.Core.Engine;
+using BackupManager.Core.Logging;
+using BackupManager.Core.Models;
 using BackupManager.Core.Sql;
+using BackupManager.SqlServerStandIn;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Tests;
 
@@ -60,5 +66,64 @@ public class RestorePlannerTests
         var none = RestorePlanner.Build(Chain(), "Sales", T.AddHours(-3));
         Assert.False(none.IsValid);
         Assert.False(string.IsNullOrWhiteSpace(none.Message));
+    }
+}
+
+public class SqlRestoreServiceTests
+{
+    private static async Task<int> Rows(string server, string database) =>
+        Convert.ToInt32(await new SqlServerHelper(new SqlConnectionSettings { Server = server, Database = database }).ExecuteAsync(null, "SELECT COUNT(*) FROM Orders", default));
+
+    [Fact]
+    public async Task An_engine_backup_is_scanned_from_its_encrypted_split_7z_and_restored_as_a_new_database_and_over_the_old_one()
+    {
+        SqlServerHelper.Factory = StandInSqlFactory.Instance;
+        var folder = Path.Combine(Directory.CreateTempSubdirectory("bm-restore-").FullName, "backups");
+        var settings = new AppSettings
+        {
+            BackupPath = folder,
+            Compression = new CompressionSettings { Format = "7z", PasswordProtected = true, Password = "pw", SplitEnabled = true, SplitThresholdMb = 0, SplitPartSizeMb = 1 },
+            Security = new SecuritySettings { EncryptEnabled = true, Password = "s3cret" },
+        };
+        using var services = new ServiceCollection().AddBackupManager(DesktopLogSource.Desktop)
+            .AddSingleton(TestData.NewDatabase()).AddSingleton(settings).BuildServiceProvider();
+        var db = new SqlConnectionSettings { Server = "srv-" + Guid.NewGuid().ToString("N"), Database = "Sales" };
+        var sql = new SqlServerHelper(db);
+        await sql.ExecuteAsync("master", "CREATE DATABASE [Sales]", default);
+        var job = new BackupJob { Name = "Sales", JobType = JobType.Database, Database = db, Retention = { DeleteBakAfterZip = true } };
+        foreach (var type in new[] { SqlBackupType.Full, SqlBackupType.Log })
+        {
+            await sql.ExecuteAsync(null, "INSERT INTO Orders VALUES (N'x')", default);
+            job.BackupType = type;
+            var run = await services.GetRequiredService<JobRunner>().RunAsync(job);
+            Assert.True(run.Success, run.Message);
+        }
+        await sql.ExecuteAsync(null, "INSERT INTO Orders VALUES (N'after')", default);
+        Assert.All(Directory.GetFiles(folder), f => Assert.EndsWith(".7z.001.enc", f));
+
+        var service = services.GetRequiredService<SqlRestoreService>();
+        var progress = new Progress<string>();
+        Assert.Empty(await service.ScanFolderAsync(db, folder, "wrong", progress, default));
+        SqlRestoreService.ClearCache(folder);
+        var files = (await service.ScanFolderAsync(db, folder, "pw", progress, default)).ToList();
+        Assert.Equal(new[] { RestoreFileKind.Full, RestoreFileKind.Log }, files.Select(f => f.Kind));
+        var plan = RestorePlanner.Build(files, "Sales", null);
+        Assert.True(plan.IsValid, plan.Message);
+
+        var asNew = await service.RestoreAsync(db, plan, "Sales_restored", false, null, progress, default);
+        Assert.True(asNew.Success, asNew.Message);
+        Assert.Equal(2, await Rows(db.Server, "Sales_restored"));
+        Assert.False((await service.RestoreAsync(db, plan, "Sales_restored", false, null, progress, default)).Success);
+
+        var safetyFolder = Path.Combine(folder, "_pre_restore");
+        var over = await service.RestoreAsync(db, plan, "Sales", true, safetyFolder, progress, default);
+        Assert.True(over.Success, over.Message);
+        Assert.Equal(2, await Rows(db.Server, "Sales"));
+        var safetyPlan = RestorePlanner.Build(await service.ScanFolderAsync(db, safetyFolder, null, progress, default), "Sales", null);
+        Assert.True((await service.RestoreAsync(db, safetyPlan, "Sales_safety", false, null, progress, default)).Success);
+        Assert.Equal(3, await Rows(db.Server, "Sales_safety"));
+
+        SqlRestoreService.ClearCache(folder);
+        Assert.False(Directory.Exists(Path.Combine(folder, SqlRestoreService.CacheFolderName)));
     }
 }

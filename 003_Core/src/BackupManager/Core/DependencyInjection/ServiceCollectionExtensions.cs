@@ -9,6 +9,7 @@ using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
 using BackupManager.Core.Notifications;
 using BackupManager.Core.Panel;
+using BackupManager.Core.Sql;
 using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
 using BackupManager.Core.VmBackup;
@@ -41,6 +42,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<NotificationConfigService>();
         services.AddSingleton<NotificationService>();
         services.AddSingleton<ArchiveService>();
+        services.AddSingleton<SqlRestoreService>();
         services.AddSingleton<JobRunner>();
         services.AddSingleton<JobHost>();
         services.TryAddSingleton<RemoteUploadService>();
