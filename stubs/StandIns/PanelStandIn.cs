@@ -149,6 +149,9 @@ public static class PanelStandIn
                 ? Results.Text(File.ReadAllText(PathOf("bot-config.json")), "application/json")
                 : Refuse("No bot config is held.", 404));
 
+        app.MapGet("/api/docs", () =>
+            Results.Text(File.Exists(PathOf("docs.json")) ? File.ReadAllText(PathOf("docs.json")) : "[]", "application/json"));
+
         app.Map("/api/license/{**rest}", () => Refuse("This stand-in answers no licence question.", 403));
     }
 }
