@@ -5,8 +5,12 @@ using BackupManager.Core.Licensing;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
+using BackupManager.Core.Panel;
+using BackupManager.Core.Storage;
+using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -30,6 +34,9 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IJobStore, JobStore>();
         services.AddSingleton<HistoryStore>();
         services.AddSingleton<RunStatusStore>();
+        services.TryAddSingleton<PanelApiClient>();
+        services.AddSingleton<StorageInfoService>();
+        services.AddSingleton<RemoteUploadService>();
         return services;
     }
 }

@@ -86,6 +86,8 @@ public class GoogleDriveSettings
     public string? AccountEmail { get; set; }
     public string? FolderName { get; set; }
     public string? FolderId { get; set; }
+    /// <summary>One base address for sign-in, token and Drive calls; empty: Google's own hosts.</summary>
+    public string? ApiBaseUrl { get; set; }
 
     /// <summary>Signed in: a refresh token is held.</summary>
     public bool IsConnected => !string.IsNullOrWhiteSpace(RefreshToken);
