@@ -7,6 +7,7 @@ public sealed class StandInServer : IAsyncDisposable
     /// <summary>Each stand-in by name: maps its endpoints onto the app, keeping its files in the data folder.</summary>
     public static readonly Dictionary<string, Action<WebApplication, string>> Hosts = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["google"] = GoogleStandIn.Map,
     };
 
     private readonly WebApplication _app;

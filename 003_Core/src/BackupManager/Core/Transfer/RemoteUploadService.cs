@@ -66,7 +66,7 @@ public class RemoteUploadService
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 AppLogger.Error($"Upload to {destination} failed (attempt {attempt} of {attempts}).", ex);
-                if (attempt >= attempts) return new UploadResult(destination, false, ex.Message, 0, 0);
+                if (attempt >= attempts) return new UploadResult(destination, false, ex.GetBaseException().Message, 0, 0);
                 await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, retry.DelaySeconds)), ct);
             }
         }
