@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Amazon.Runtime;
-using Amazon.S3;
 using BackupManager.Core.Licensing;
 using BackupManager.Core.Models;
 using BackupManager.Core.Panel;
@@ -57,12 +55,12 @@ public class TransferTests
     {
         var port = FreePort();
         var s3rver = Path.Combine(RepoRoot(), "stubs", "s3rver");
-        if (!Directory.Exists(Path.Combine(s3rver, "node_modules", "s3rver"))) Run("npm", "ci --no-audit --no-fund", s3rver);
-        using var server = Start("node", $"--openssl-legacy-provider node_modules/s3rver/bin/s3rver.js -d {OpenDir()} -a 127.0.0.1 -p {port} --silent --configure-bucket backups", port, s3rver);
+        if (!Directory.Exists(Path.Combine(s3rver, "node_modules", "s3rver"))) Run("npm", "install --no-audit --no-fund", s3rver);
+        var data = OpenDir();
+        using var server = Start("node", $"--openssl-legacy-provider node_modules/s3rver/bin/s3rver.js -d {data} -a 127.0.0.1 -p {port} --silent --configure-bucket backups", port, s3rver);
         var pc = new PrivateCloudSettings { Enabled = true, Endpoint = $"http://127.0.0.1:{port}", Bucket = "backups", AccessKey = "S3RVER", SecretKey = "S3RVER", PathPrefix = "srv" };
-        using var s3 = new AmazonS3Client(new BasicAWSCredentials("S3RVER", "S3RVER"), new AmazonS3Config { ServiceURL = pc.Endpoint, ForcePathStyle = true, AuthenticationRegion = "us-east-1" });
         await AssertUploadAsync(new AppSettings { PrivateCloud = pc }, RemoteDestination.PrivateCloud,
-            () => s3.ListObjectsV2Async(new() { BucketName = "backups", Prefix = "srv/job1/" }).Result.S3Objects.Select(o => Path.GetFileName(o.Key)));
+            () => Names(Path.Combine(data, "backups", "srv", "job1"), "*._S3rver_object"));
 
         var test = await PrivateCloudUploader.TestAsync(pc);
         Assert.True(test.success, test.message);
@@ -84,7 +82,7 @@ public class TransferTests
         Assert.True(ok && folderId.Length > 0);
 
         await AssertUploadAsync(new AppSettings { GoogleDrive = gd }, RemoteDestination.GoogleDrive,
-            () => Directory.GetFiles(Path.Combine(google.DataDir, "files")).Select(File.ReadAllText).Select(t => t.Split(':')[0]));
+            () => Directory.GetFiles(Path.Combine(google.DataDir, "files")).Select(File.ReadAllText));
         gd.ClientSecret = "other";
         Assert.False((await GoogleDriveUploader.TestAsync(gd)).success);
     }
@@ -136,7 +134,7 @@ public class TransferTests
         Assert.Equal(1, result.RetentionDeleted);
         Assert.Equal(files.Sum(f => new FileInfo(f).Length), result.Bytes);
         Assert.Equal(new FileInfo(files[2]).Length, sent[files[2]]);
-        Assert.Equal(new[] { "bk-2", "bk-3" }, remote().Select(f => Path.GetFileNameWithoutExtension(f)!).Order().ToArray());
+        Assert.Equal(new[] { "bk-2", "bk-3" }, remote().Select(f => f.Split('.', ':')[0]).Order().ToArray());
     }
 
     private static RemoteUploadService Service(AppSettings settings) =>
@@ -156,7 +154,7 @@ public class TransferTests
         }).ToArray();
     }
 
-    private static IEnumerable<string> Names(string dir) => Directory.GetFiles(dir).Select(Path.GetFileName)!;
+    private static IEnumerable<string> Names(string dir, string pattern = "*") => Directory.GetFiles(dir, pattern).Select(f => Path.GetFileName(f));
 
     private static string OpenDir()
     {
@@ -186,7 +184,7 @@ public class TransferTests
         var conf = Path.Combine(OpenDir(), "sshd_config");
         File.WriteAllText(conf, $"Port {port}\nListenAddress 127.0.0.1\nHostKey {hostKey}\nPidFile none\nUsePAM no\nPasswordAuthentication yes\n" +
             $"KbdInteractiveAuthentication no\nPermitRootLogin no\nAllowUsers {User}\nStrictModes no\nAuthorizedKeysFile none\nSubsystem sftp internal-sftp\n");
-        return Start("/usr/sbin/sshd", $"-D -e -f {conf}", port);
+        return Start("/usr/sbin/sshd", $"-D -E {conf}.log -f {conf}", port);
     }
 
     private static string NewHostKey()
@@ -198,24 +196,14 @@ public class TransferTests
 
     private static void EnsureUser()
     {
-        lock (HostKey)
-        {
-            if (Run("id", User, check: false) != 0) Run("useradd", $"-M -d / -s /bin/bash {User}");
-            var chpasswd = Process.Start(new ProcessStartInfo("chpasswd") { RedirectStandardInput = true })!;
-            chpasswd.StandardInput.WriteLine($"{User}:{Password}");
-            chpasswd.StandardInput.Close();
-            chpasswd.WaitForExit();
-        }
+        if (Run("id", User, check: false) != 0) Run("useradd", $"-M -d / -s /bin/bash {User}");
+        Run("sh", $"-c \"echo {User}:{Password} | chpasswd\"");
     }
 
     /// <summary>Starts a server and waits until it accepts connections on the port.</summary>
     private static Server Start(string exe, string args, int port, string? dir = null)
     {
-        var process = Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = dir ?? "", RedirectStandardOutput = true, RedirectStandardError = true })!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        var process = Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = dir ?? "" })!;
         var until = DateTime.UtcNow.AddSeconds(60);
         while (true)
         {
