@@ -55,7 +55,7 @@ public class TransferTests
     {
         var port = FreePort();
         var s3rver = Path.Combine(RepoRoot(), "stubs", "s3rver");
-        if (!Directory.Exists(Path.Combine(s3rver, "node_modules", "s3rver"))) Run("npm", "install --no-audit --no-fund", s3rver);
+        if (!Directory.Exists(Path.Combine(s3rver, "node_modules", "s3rver"))) Run("npm", "ci --no-audit --no-fund", s3rver);
         var data = OpenDir();
         using var server = Start("node", $"--openssl-legacy-provider node_modules/s3rver/bin/s3rver.js -d {data} -a 127.0.0.1 -p {port} --silent --configure-bucket backups", port, s3rver);
         var pc = new PrivateCloudSettings { Enabled = true, Endpoint = $"http://127.0.0.1:{port}", Bucket = "backups", AccessKey = "S3RVER", SecretKey = "S3RVER", PathPrefix = "srv" };
