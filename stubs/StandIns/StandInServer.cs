@@ -14,6 +14,7 @@ public sealed class StandInServer : IAsyncDisposable
         ["bots"] = BotStandIn.Map,
         ["webhook"] = WebhookStandIn.Map,
         ["vmware"] = VmwareStandIn.Map,
+        ["google"] = GoogleStandIn.Map,
     };
 
     private readonly WebApplication _app;

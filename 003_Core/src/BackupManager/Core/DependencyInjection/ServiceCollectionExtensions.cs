@@ -10,11 +10,11 @@ using BackupManager.Core.Monitoring;
 using BackupManager.Core.Notifications;
 using BackupManager.Core.Panel;
 using BackupManager.Core.Sql;
+using BackupManager.Core.Storage;
 using BackupManager.Core.Transfer;
 using BackupManager.Core.Users;
 using BackupManager.Core.VmBackup;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BackupManager.Core.DependencyInjection;
 
@@ -45,7 +45,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<SqlRestoreService>();
         services.AddSingleton<JobRunner>();
         services.AddSingleton<JobHost>();
-        services.TryAddSingleton<RemoteUploadService>();
+        services.AddSingleton<StorageInfoService>();
+        services.AddSingleton<RemoteUploadService>();
         services.AddSingleton<VmBackupRunner>();
         services.AddSingleton<VmBackupService>();
         services.AddSingleton<VmInventoryStore>();
