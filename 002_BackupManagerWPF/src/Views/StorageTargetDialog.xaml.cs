@@ -229,7 +229,8 @@ public partial class StorageTargetDialog : Window
 		RefreshToken = _driveRefresh,
 		AccountEmail = _driveEmail,
 		FolderName = string.IsNullOrWhiteSpace(DriveFolderBox.Text) ? "BackupYar" : DriveFolderBox.Text.Trim(),
-		FolderId = _driveFolderId
+		FolderId = _driveFolderId,
+		ApiBaseUrl = _targets.GetGoogleDrive().ApiBaseUrl
 	};
 
 	/// <summary>Valid only when signed in: for upload/verification the refresh token is
