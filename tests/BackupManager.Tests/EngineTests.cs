@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using BackupManager.Core.Compression;
+using BackupManager.Core.Config;
 using BackupManager.Core.DependencyInjection;
 using BackupManager.Core.Engine;
 using BackupManager.Core.History;
@@ -9,6 +10,7 @@ using BackupManager.Core.Models;
 using BackupManager.Core.Monitoring;
 using BackupManager.Core.Sql;
 using BackupManager.SqlServerStandIn;
+using BackupManager.StandIns;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BackupManager.Tests;
@@ -151,5 +153,26 @@ public class EngineTests
         Assert.Equal(("BACKUP", false), (record.ErrorStage, record.Success));
         Assert.Contains(missing, record.Message);
         Assert.True(record.Duration >= TimeSpan.FromSeconds(2), "two waits between three attempts");
+    }
+
+    [Fact]
+    public async Task A_run_uploads_its_archive_to_the_share_and_reports_the_backup_and_the_upload()
+    {
+        await using var hook = StandInServer.Start("webhook");
+        var share = Directory.CreateDirectory(Path.Combine(_dir, "share")).FullName;
+        _settings.Share = new ShareSettings { Enabled = true, Path = share };
+        _settings.Notifications.Enabled = true;
+        _settings.Notifications.Webhook = new() { Enabled = true, Url = hook.BaseUrl + "/hooks/backup" };
+        new SettingsStore(Get<AppDatabase>()).SaveStrict(_settings);
+        var job = new BackupJob { Name = "Docs", SourceFolder = Source(), UploadAfterBackup = true, DeleteLocalAfterUpload = true };
+
+        var result = await Get<JobRunner>().RunAsync(job);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Single(Directory.GetFiles(Path.Combine(share, "Docs"), "Docs_*.zip"));
+        Assert.Empty(Directory.GetFiles(_settings.BackupPath));
+        var record = Assert.Single(Get<HistoryStore>().GetLatest(10));
+        Assert.True(record.Uploaded && record.UploadSuccess);
+        Assert.Equal(2, Directory.GetFiles(hook.DataDir, "*.json").Length);
     }
 }

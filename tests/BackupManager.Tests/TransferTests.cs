@@ -18,7 +18,7 @@ public class TransferTests
     private static readonly Lazy<string> HostKey = new(NewHostKey);
 
     [Fact]
-    public async Task Ftp_UploadsAndKeepsNewest()
+    public async Task An_ftp_upload_sends_every_file_and_keeps_the_newest()
     {
         var root = OpenDir();
         using var server = StartVsftpd(root, out var port);
@@ -26,7 +26,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task Sftp_UploadsAndKeepsNewest()
+    public async Task An_sftp_upload_sends_every_file_and_keeps_the_newest()
     {
         var root = OpenDir();
         using var server = StartSshd(HostKey.Value, out var port);
@@ -36,7 +36,7 @@ public class TransferTests
     }
 
     [Fact]
-    public void Sftp_ChangedHostKeyIsRefused()
+    public void A_changed_sftp_host_key_is_refused()
     {
         var port = FreePort();
         using (StartSshd(HostKey.Value, out port, port)) Connect();
@@ -51,7 +51,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task PrivateCloud_UploadsAndKeepsNewest()
+    public async Task A_private_cloud_upload_sends_every_file_and_keeps_the_newest()
     {
         var port = FreePort();
         var s3rver = Path.Combine(RepoRoot(), "stubs", "s3rver");
@@ -70,7 +70,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task GoogleDrive_SignsInUploadsAndKeepsNewest()
+    public async Task Google_drive_signs_in_uploads_and_keeps_the_newest()
     {
         await using var google = StandInServer.Start("google");
         var gd = new GoogleDriveSettings { Enabled = true, ClientId = "client", ClientSecret = "secret", FolderName = "Backups", ApiBaseUrl = google.BaseUrl };
@@ -88,7 +88,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task Share_CopiesAndKeepsNewest()
+    public async Task A_share_copy_keeps_the_newest()
     {
         var share = OpenDir();
         await AssertUploadAsync(new AppSettings { Share = { Enabled = true, Path = share } }, RemoteDestination.Share, () => Names(Path.Combine(share, "job1")));
@@ -96,7 +96,7 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task WrongPassword_GivesFailureMessage()
+    public async Task A_wrong_password_gives_a_failure_message()
     {
         using var server = StartVsftpd(OpenDir(), out var port);
         var ftp = Ftp(port, false);
@@ -112,7 +112,7 @@ public class TransferTests
     }
 
     [Fact]
-    public void StorageInfo_ReportsFolderCapacity()
+    public void Storage_info_reports_a_folders_capacity()
     {
         var service = new StorageInfoService(new AppSettings());
         var info = service.GetPathStorage("Local", OpenDir(), null, null);
