@@ -68,7 +68,7 @@ public class OperationsViewModel : ViewModelBase
     public int ActiveVmCount
     {
         get => _activeVmCount;
-        private set => SetProperty(ref _activeVmCount, value);
+        private set { if (SetProperty(ref _activeVmCount, value)) OnPropertyChanged(nameof(ActiveVmCountText)); }
     }
 
     public bool HasActive => _activeCount > 0;

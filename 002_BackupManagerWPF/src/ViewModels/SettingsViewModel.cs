@@ -86,6 +86,8 @@ public class SettingsViewModel : ViewModelBase
                 OnPropertyChanged(nameof(BotStatusText));
                 OnPropertyChanged(nameof(BotUsernameText));
                 OnPropertyChanged(nameof(HasBotUsername));
+                OnPropertyChanged(nameof(BotReady));
+                RaiseAllPreviewsChanged();
             });
         });
         // Destination and close-behaviour changes saved elsewhere are pulled in through these
