@@ -84,7 +84,7 @@ public class NotificationTests
         await using var bots = StandInServer.Start("bots");
         await using var hook = StandInServer.Start("webhook");
         var mailDir = Path.Combine(hook.DataDir, "mail");
-        var smtpPort = FreePort();
+        var smtpPort = TestData.FreePort();
         using var smtp = Process.Start(new ProcessStartInfo(File.Exists("/usr/bin/python3") ? "/usr/bin/python3" : "python3",
             $"-m aiosmtpd -n -l 127.0.0.1:{smtpPort} -c aiosmtpd.handlers.Mailbox {mailDir}") { RedirectStandardError = true })!;
         try
@@ -151,15 +151,6 @@ public class NotificationTests
         }));
         Assert.True(await config.RefreshAsync(default));
         return (db, new NotificationService(db, config));
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static async Task WaitForPort(int port)

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using BackupManager.Core.Config;
 
@@ -16,4 +18,14 @@ public static class TestData
 
     public static AppDatabase NewDatabase() =>
         new(Path.Combine(Environment.GetEnvironmentVariable("BACKUPMANAGER_DATA")!, Guid.NewGuid().ToString("N") + ".db"));
+
+    /// <summary>A TCP port on 127.0.0.1 that is free now, for a server a test starts.</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 }

@@ -38,7 +38,7 @@ public class TransferTests
     [Fact]
     public void A_changed_sftp_host_key_is_refused()
     {
-        var port = FreePort();
+        var port = TestData.FreePort();
         using (StartSshd(HostKey.Value, out port, port)) Connect();
         using (StartSshd(NewHostKey(), out port, port)) Assert.ThrowsAny<Exception>(Connect);
 
@@ -53,7 +53,7 @@ public class TransferTests
     [Fact]
     public async Task A_private_cloud_upload_sends_every_file_and_keeps_the_newest()
     {
-        var port = FreePort();
+        var port = TestData.FreePort();
         var s3rver = Path.Combine(RepoRoot(), "stubs", "s3rver");
         if (!Directory.Exists(Path.Combine(s3rver, "node_modules", "s3rver"))) Run("npm", "ci --no-audit --no-fund", s3rver);
         var data = OpenDir();
@@ -169,7 +169,7 @@ public class TransferTests
     private static Server StartVsftpd(string root, out int port)
     {
         EnsureUser();
-        port = FreePort();
+        port = TestData.FreePort();
         var conf = Path.Combine(OpenDir(), "vsftpd.conf");
         var empty = Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(conf)!, "empty")).FullName;
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(empty, (UnixFileMode)0b111_101_101);
@@ -182,7 +182,7 @@ public class TransferTests
     private static Server StartSshd(string hostKey, out int port, int? fixedPort = null)
     {
         EnsureUser();
-        port = fixedPort ?? FreePort();
+        port = fixedPort ?? TestData.FreePort();
         Directory.CreateDirectory("/run/sshd");
         var conf = Path.Combine(OpenDir(), "sshd_config");
         File.WriteAllText(conf, $"Port {port}\nListenAddress 127.0.0.1\nHostKey {hostKey}\nPidFile none\nUsePAM no\nPasswordAuthentication yes\n" +
@@ -221,15 +221,6 @@ public class TransferTests
         p.WaitForExit();
         if (check && p.ExitCode != 0) throw new InvalidOperationException($"{exe} {args} exited with {p.ExitCode}");
         return p.ExitCode;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static string RepoRoot()

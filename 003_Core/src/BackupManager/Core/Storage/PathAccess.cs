@@ -24,19 +24,26 @@ public static class PathAccess
         }
     });
 
-    /// <summary>On Windows, connects a UNC path's share with the account when one is given; elsewhere nothing to do.</summary>
-    public static void Connect(string path, string? username, string? password)
+    /// <summary>
+    /// On Windows, connects a UNC path's share with the account when one is given and returns the share;
+    /// elsewhere, for a local path or with no account, nothing to do (null).
+    /// </summary>
+    public static string? Connect(string path, string? username, string? password)
     {
         if (!OperatingSystem.IsWindows() || string.IsNullOrWhiteSpace(username) || !path.StartsWith(@"\\", StringComparison.Ordinal))
-            return;
+            return null;
         var parts = path.TrimStart('\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 2) throw new IOException(Loc.F("path_access.failed", path));
-        var resource = new NetResource { Type = 1, RemoteName = @"\\" + parts[0] + @"\" + parts[1] };
-        var rc = WNetAddConnection2(resource, password, username, 0);
+        var share = @"\\" + parts[0] + @"\" + parts[1];
+        var rc = WNetAddConnection2(new NetResource { Type = 1, RemoteName = share }, password, username, 0);
         // 1219: already connected to that server with this account or another; the open connection is used.
         if (rc != 0 && rc != 1219)
-            throw new IOException(new System.ComponentModel.Win32Exception(rc).Message);
+            throw new IOException(Loc.F("engine.share_connect_failed", share, new System.ComponentModel.Win32Exception(rc).Message));
+        return share;
     }
+
+    /// <summary>Drops a share connection that <see cref="Connect"/> made.</summary>
+    internal static void Disconnect(string share) => WNetCancelConnection2(share, 0, true);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private class NetResource
@@ -53,4 +60,7 @@ public static class PathAccess
 
     [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
     private static extern int WNetAddConnection2(NetResource resource, string? password, string? username, int flags);
+
+    [DllImport("mpr.dll", CharSet = CharSet.Unicode)]
+    private static extern int WNetCancelConnection2(string name, int flags, bool force);
 }
