@@ -101,7 +101,7 @@ public class TransferTests
         using var server = StartVsftpd(OpenDir(), out var port);
         var ftp = Ftp(port, false);
         ftp.Password = "wrong";
-        var info = await new StorageInfoService(new AppSettings()).GetFtpStorageAsync("FTP", ftp);
+        var info = await new StorageInfoService().GetFtpStorageAsync("FTP", ftp);
         Assert.True(info.IsError);
         Assert.StartsWith("FTP: ", info.ErrorMessage);
 
@@ -114,7 +114,7 @@ public class TransferTests
     [Fact]
     public void Storage_info_reports_a_folders_capacity()
     {
-        var service = new StorageInfoService(new AppSettings());
+        var service = new StorageInfoService();
         var info = service.GetPathStorage("Local", OpenDir(), null, null);
         Assert.False(info.IsError);
         Assert.True(info.HasCapacity && info.TotalBytes > 0 && info.FreeBytes <= info.TotalBytes && info.UsedPercent is >= 0 and <= 100);

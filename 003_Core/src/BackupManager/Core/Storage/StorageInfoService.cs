@@ -9,25 +9,6 @@ namespace BackupManager.Core.Storage;
 /// <summary>Capacity and reachability of the backup folder, the share and the FTP/SFTP server, for the storage cards and connection tests.</summary>
 public class StorageInfoService
 {
-    private readonly AppSettings _settings;
-
-    public StorageInfoService(AppSettings settings)
-    {
-        _settings = settings;
-    }
-
-    /// <summary>The disk of the local backup folder (made when missing).</summary>
-    public StorageStatusInfo GetBackupPathStorage()
-    {
-        try { Directory.CreateDirectory(_settings.BackupPath); }
-        catch (Exception ex) { return Error(Loc.T("storage.backup_path"), ex.Message); }
-        return GetPathStorage(Loc.T("storage.backup_path"), _settings.BackupPath, null, null);
-    }
-
-    /// <summary>The configured network share.</summary>
-    public StorageStatusInfo GetShareStorage() =>
-        GetPathStorage(Loc.T("dashboard.network_share"), _settings.Share.Path, _settings.Share.Username, _settings.Share.Password);
-
     /// <summary>Capacity of the disk or share holding <paramref name="path"/>, reached with those credentials; may block on the network.</summary>
     public StorageStatusInfo GetPathStorage(string label, string path, string? username, string? password)
     {
