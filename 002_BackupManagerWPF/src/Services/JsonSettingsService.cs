@@ -9,15 +9,28 @@ namespace BackupManager.WPF.Services;
 public class JsonSettingsService : ISettingsService
 {
     private readonly SettingsStore _store;
+    private readonly AppSettings _live;
 
-    public JsonSettingsService(AppDatabase database)
+    /// <summary>Each save is loaded back into the live copy that the Core services read.</summary>
+    public JsonSettingsService(AppDatabase database, AppSettings live)
     {
         _store = new SettingsStore(database);
+        _live = live;
     }
 
     public AppSettings Get() => _store.Load();
-    public void Save(AppSettings settings) => _store.Save(settings);
-    public void SaveStrict(AppSettings settings) => _store.SaveStrict(settings);
+
+    public void Save(AppSettings settings)
+    {
+        _store.Save(settings);
+        _store.LoadInto(_live);
+    }
+
+    public void SaveStrict(AppSettings settings)
+    {
+        _store.SaveStrict(settings);
+        _store.LoadInto(_live);
+    }
 
     /// <summary>
     /// This saves synchronously on the caller's thread. A save error is thrown directly, not
@@ -25,7 +38,7 @@ public class JsonSettingsService : ISettingsService
     /// </summary>
     public Task SaveAsync(AppSettings settings)
     {
-        _store.Save(settings);
+        Save(settings);
         return Task.CompletedTask;
     }
 }

@@ -33,6 +33,16 @@ public class SettingsStore
         return new AppSettings();
     }
 
+    /// <summary>Sets each writable property of the live copy from <see cref="Load"/>, so its readers follow a save.</summary>
+    public void LoadInto(AppSettings live)
+    {
+        var stored = Load();
+        foreach (var property in typeof(AppSettings).GetProperties().Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
+        {
+            property.SetValue(live, property.GetValue(stored));
+        }
+    }
+
     /// <summary>Saves; a failed write is logged and not thrown.</summary>
     public void Save(AppSettings settings)
     {

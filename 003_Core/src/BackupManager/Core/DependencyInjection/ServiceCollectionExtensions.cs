@@ -25,7 +25,8 @@ public static class ServiceCollectionExtensions
     {
         AppLog.Source = source;
         services.AddSingleton<AppDatabase>();
-        // The live settings: loaded once at start, kept in step by the services that save them.
+        // The live settings: loaded at start; the service's JobHost reloads them into this copy at each check,
+        // and the desktop's settings service after each save.
         services.AddSingleton(sp =>
         {
             var settings = new SettingsStore(sp.GetRequiredService<AppDatabase>()).Load();

@@ -1,3 +1,4 @@
+using BackupManager.Core.Config;
 using BackupManager.Core.Interfaces;
 using BackupManager.Core.Logging;
 using BackupManager.Core.Models;
@@ -10,13 +11,14 @@ public class JobHost
     private readonly IJobStore _jobs;
     private readonly JobRunner _runner;
     private readonly AppSettings _settings;
+    private readonly SettingsStore _store;
     private readonly HashSet<Guid> _running = new();
     private CancellationTokenSource? _stop;
     private Task? _loop;
 
-    public JobHost(IJobStore jobs, JobRunner runner, AppSettings settings)
+    public JobHost(IJobStore jobs, JobRunner runner, AppSettings settings, AppDatabase database)
     {
-        (_jobs, _runner, _settings) = (jobs, runner, settings);
+        (_jobs, _runner, _settings, _store) = (jobs, runner, settings, new SettingsStore(database));
     }
 
     /// <summary>How often the jobs are checked; null: every <see cref="AppSettings.SchedulerIntervalMinutes"/>.</summary>
@@ -45,6 +47,7 @@ public class JobHost
         {
             try
             {
+                _store.LoadInto(_settings);
                 var now = DateTime.Now;
                 foreach (var job in (await _jobs.GetAllAsync()).Where(j => j.Enabled && j.ScheduleType != ScheduleType.Manual))
                 {
