@@ -106,6 +106,7 @@ public class StorageTargetSettingsService(
         // A blank folder name falls back to "BackupYar".
         to.FolderName = string.IsNullOrWhiteSpace(from.FolderName) ? "BackupYar" : from.FolderName.Trim();
         to.FolderId = from.FolderId ?? string.Empty;
+        to.ApiBaseUrl = from.ApiBaseUrl;
         return to;
     }
 

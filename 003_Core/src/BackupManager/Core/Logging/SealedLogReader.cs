@@ -18,7 +18,7 @@ public static class SealedLogReader
     /// <summary>Yields the verified JSON lines; throws on a file that cannot be opened or verified.</summary>
     public static IEnumerable<string> ReadLines(string filePath, RSA privateKey)
     {
-        using var reader = new StreamReader(filePath, Encoding.UTF8);
+        using var reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), Encoding.UTF8);
         var header = reader.ReadLine();
         if (header is null || !header.StartsWith(HeaderPrefix, StringComparison.Ordinal))
             throw new InvalidDataException("Not a sealed log file: " + filePath);
