@@ -54,6 +54,7 @@ public class ServiceTests
         await host.StartAsync();
 
         store.SaveStrict(new AppSettings { BackupPath = Path.Combine(dir, "new") });
+        await Task.Delay(500); // the job comes after the checks that began before the save
         var jobs = new JobStore(db);
         await jobs.AddAsync(new BackupJob { Name = "Nightly", SourceFolder = source, ScheduleType = ScheduleType.Interval, IntervalMinutes = 60, NextRun = DateTime.Now.AddMinutes(-1) });
         for (var i = 0; i < 300 && (await jobs.GetAllAsync()).First().LastRun is null; i++) await Task.Delay(100);
