@@ -175,4 +175,25 @@ public class EngineTests
         Assert.True(record.Uploaded && record.UploadSuccess);
         Assert.Equal(2, Directory.GetFiles(hook.DataDir, "*.json").Length);
     }
+
+    [Fact]
+    public async Task Remote_retention_keeps_every_part_of_the_newest_split_set()
+    {
+        var share = Directory.CreateDirectory(Path.Combine(_dir, "share")).FullName;
+        _settings.Share = new ShareSettings { Enabled = true, Path = share };
+        _settings.Compression = new CompressionSettings { SplitEnabled = true, SplitThresholdMb = 1, SplitPartSizeMb = 1 };
+        var source = Directory.CreateDirectory(Path.Combine(_dir, "big")).FullName;
+        File.WriteAllBytes(Path.Combine(source, "big.bin"), Random.Shared.GetItems<byte>(Enumerable.Range(0, 256).Select(i => (byte)i).ToArray(), 3_000_000));
+        var job = new BackupJob { Name = "Big", SourceFolder = source, UploadAfterBackup = true, RemoteRetention = { Enabled = true, KeepLastFiles = 1 } };
+
+        Assert.True((await Get<JobRunner>().RunAsync(job)).Success);
+        await Task.Delay(1100);
+        var result = await Get<JobRunner>().RunAsync(job);
+
+        Assert.True(result.Success, result.Message);
+        var stem = Path.GetFileName(Get<HistoryStore>().GetLatest(1)[0].FilePath!).Split('.')[0];
+        var parts = Directory.GetFiles(_settings.BackupPath, stem + ".*").Select(Path.GetFileName).Order().ToList();
+        Assert.Equal(3, parts.Count);
+        Assert.Equal(parts, Directory.GetFiles(Path.Combine(share, "Big")).Select(Path.GetFileName).Order());
+    }
 }

@@ -145,6 +145,24 @@ public class VmBackupTests
     }
 
     [Fact]
+    public void A_backup_kept_only_as_an_archive_restores_and_verifies()
+    {
+        using var services = Services();
+        var runner = services.GetRequiredService<VmBackupRunner>();
+        var (job, disk) = HyperVJob(runner);
+        (job.ArchiveAfterExport, job.DeleteExportAfterArchive) = (true, true);
+        var archive = runner.Backup(job).BackupPath!;
+        var request = new VmRestoreRequest { HostId = job.HostId, BackupPath = archive, NewName = job.VmName + "-copy", GenerateNewId = true };
+
+        var result = runner.Restore(request);
+
+        Assert.True(result.Success, result.Error);
+        Assert.Equal(disk, File.ReadAllBytes(Path.Combine(HyperVRoot, request.NewName, "Virtual Hard Disks", job.VmName + ".vhdx")));
+        Assert.True(services.GetRequiredService<VmBackupService>().Verify(archive).Success);
+        Assert.Equal(new[] { archive }, Directory.GetFileSystemEntries(Path.GetDirectoryName(archive)!));
+    }
+
+    [Fact]
     public void Scheduler_runs_a_due_job_once_and_the_licence_gate_refuses_it()
     {
         using var services = Services();

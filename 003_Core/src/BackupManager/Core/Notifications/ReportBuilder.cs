@@ -15,6 +15,13 @@ public static partial class ReportBuilder
     [GeneratedRegex(@"\{(\w+)\}")]
     private static partial Regex Token();
 
+    /// <summary>
+    /// A run of Arabic-script letters (with the spaces and marks between them), of other characters (digits of any script
+    /// among them, with the spaces between them), or of the spaces between such runs.
+    /// </summary>
+    [GeneratedRegex(@"[\p{IsArabic}-[\d]](?:[^\p{L}\p{N}]*[\p{IsArabic}-[\d]])*|[\S-[\p{IsArabic}-[\d]]](?:\s*[\S-[\p{IsArabic}-[\d]]])*|\s+")]
+    private static partial Regex ScriptRun();
+
     /// <summary>A face with Persian letters: Windows' own, else DejaVu Sans, else whatever Skia offers.</summary>
     private static readonly Lazy<SKTypeface> Face = new(() =>
         new[] { "Segoe UI", "Tahoma", "DejaVu Sans" }.Select(f => SKTypeface.FromFamilyName(f)).FirstOrDefault(t => t?.ContainsGlyph('ب') == true)
@@ -154,6 +161,17 @@ public static partial class ReportBuilder
         yield return current;
     }
 
-    private static void Text(SKCanvas canvas, SKShaper shaper, string text, float x, float y, bool rtl, SKFont font, SKPaint paint) =>
-        canvas.DrawShapedText(shaper, text, x, y, rtl ? SKTextAlign.Right : SKTextAlign.Left, font, paint);
+    /// <summary>
+    /// Draws the text from x (its right edge when rtl): each run of <see cref="ScriptRun"/> is shaped alone, as HarfBuzz
+    /// does not reorder directions, and the runs follow one another right to left when rtl.
+    /// </summary>
+    private static void Text(SKCanvas canvas, SKShaper shaper, string text, float x, float y, bool rtl, SKFont font, SKPaint paint)
+    {
+        foreach (Match run in ScriptRun().Matches(text))
+        {
+            var width = shaper.Shape(run.Value, font).Width;
+            canvas.DrawShapedText(shaper, run.Value, rtl ? x - width : x, y, SKTextAlign.Left, font, paint);
+            x += rtl ? -width : width;
+        }
+    }
 }

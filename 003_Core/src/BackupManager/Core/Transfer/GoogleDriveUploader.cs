@@ -26,7 +26,7 @@ public static class GoogleDriveUploader
         }
     }
 
-    /// <summary>Uploads the files into <paramref name="remoteFolder"/> below the backup folder, then deletes the oldest beyond <paramref name="keepLast"/> (0: none).</summary>
+    /// <summary>Uploads the files into <paramref name="remoteFolder"/> below the backup folder, then deletes the oldest backup sets beyond <paramref name="keepLast"/> (0: none).</summary>
     public static async Task<(long bytes, int deleted)> UploadAsync(GoogleDriveSettings gd, IReadOnlyList<string> files, string remoteFolder,
         int keepLast, Action<string, long, long>? progress, CancellationToken ct)
     {
@@ -56,10 +56,11 @@ public static class GoogleDriveUploader
         {
             var list = await GoogleDriveAuth.SendAsync(new HttpRequestMessage(HttpMethod.Get, FilesUrl(gd,
                 "'" + folder + "' in parents and mimeType != '" + FolderMime + "' and trashed = false", "files(id,name,createdTime)")), token, ct);
-            var old = list.GetProperty("files").EnumerateArray()
+            var listed = list.GetProperty("files").EnumerateArray()
                 .Select(f => (id: f.GetProperty("id").GetString()!, name: f.GetProperty("name").GetString()!, at: f.GetProperty("createdTime").GetDateTime()))
-                .OrderByDescending(f => f.at).ThenByDescending(f => f.name, StringComparer.Ordinal).Skip(keepLast);
-            foreach (var f in old)
+                .OrderByDescending(f => f.at).ThenByDescending(f => f.name, StringComparer.Ordinal).ToList();
+            var doomed = RemoteUploadService.OldSets(listed.Select(f => f.name), files, keepLast);
+            foreach (var f in listed.Where(f => doomed.Contains(f.name)))
             {
                 await GoogleDriveAuth.SendAsync(new HttpRequestMessage(HttpMethod.Delete, GoogleDriveAuth.Url(gd, Google, "/drive/v3/files/" + f.id)), token, ct);
                 deleted++;

@@ -36,7 +36,7 @@ public static class PrivateCloudUploader
         }
     }
 
-    /// <summary>Uploads the files below the path prefix and <paramref name="remoteFolder"/>, then deletes the oldest beyond <paramref name="keepLast"/> (0: none).</summary>
+    /// <summary>Uploads the files below the path prefix and <paramref name="remoteFolder"/>, then deletes the oldest backup sets beyond <paramref name="keepLast"/> (0: none).</summary>
     public static async Task<(long bytes, int deleted)> UploadAsync(PrivateCloudSettings pc, IReadOnlyList<string> files, string remoteFolder,
         int keepLast, Action<string, long, long>? progress, CancellationToken ct)
     {
@@ -65,9 +65,10 @@ public static class PrivateCloudUploader
                 objects.AddRange((page.S3Objects ?? []).Where(o => !o.Key[prefix.Length..].Contains('/')));
                 list.ContinuationToken = page.NextContinuationToken;
             } while (page.IsTruncated == true);
-            foreach (var o in objects.OrderByDescending(o => o.LastModified).ThenByDescending(o => o.Key, StringComparer.Ordinal).Skip(keepLast))
+            foreach (var old in RemoteUploadService.OldSets(objects.OrderByDescending(o => o.LastModified).ThenByDescending(o => o.Key, StringComparer.Ordinal)
+                         .Select(o => o.Key[prefix.Length..]), files, keepLast))
             {
-                await s3.DeleteObjectAsync(pc.Bucket, o.Key, ct);
+                await s3.DeleteObjectAsync(pc.Bucket, prefix + old, ct);
                 deleted++;
             }
         }

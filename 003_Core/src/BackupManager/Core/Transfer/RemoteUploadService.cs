@@ -116,6 +116,18 @@ public class RemoteUploadService
         return folder.Length == 0 ? r : r.TrimEnd('/') + "/" + folder;
     }
 
+    /// <summary>
+    /// The remote names (given newest first) to delete so that <paramref name="keep"/> backup sets stay, the sets just uploaded
+    /// among them; a set is the files that share the stem before the first '.', as local retention counts them.
+    /// </summary>
+    internal static HashSet<string> OldSets(IEnumerable<string> newestFirst, IEnumerable<string> uploaded, int keep)
+    {
+        var current = uploaded.Select(SetStem).ToHashSet();
+        return newestFirst.GroupBy(SetStem).OrderBy(s => !current.Contains(s.Key)).Skip(keep).SelectMany(s => s).ToHashSet();
+    }
+
+    private static string SetStem(string name) => Path.GetFileName(name).Split('.')[0];
+
     private static async Task<(long, int)> FtpAsync(FtpSettings f, IReadOnlyList<string> files, string remoteFolder, int keep,
         Action<string, long, long> report, CancellationToken ct)
     {
@@ -132,10 +144,10 @@ public class RemoteUploadService
         }
         var deleted = 0;
         if (keep > 0)
-            foreach (var old in (await client.GetListing(dir, ct)).Where(i => i.Type == FtpObjectType.File)
-                         .OrderByDescending(i => i.Modified).ThenByDescending(i => i.Name, StringComparer.Ordinal).Skip(keep))
+            foreach (var old in OldSets((await client.GetListing(dir, ct)).Where(i => i.Type == FtpObjectType.File)
+                         .OrderByDescending(i => i.Modified).ThenByDescending(i => i.Name, StringComparer.Ordinal).Select(i => i.Name), files, keep))
             {
-                await client.DeleteFile(old.FullName, ct);
+                await client.DeleteFile(dir + "/" + old, ct);
                 deleted++;
             }
         await client.Disconnect(ct);
@@ -167,9 +179,9 @@ public class RemoteUploadService
             var listing = new List<Renci.SshNet.Sftp.ISftpFile>();
             await foreach (var item in client.ListDirectoryAsync(dir, ct))
                 if (item.IsRegularFile) listing.Add(item);
-            foreach (var old in listing.OrderByDescending(i => i.LastWriteTimeUtc).ThenByDescending(i => i.Name, StringComparer.Ordinal).Skip(keep))
+            foreach (var old in OldSets(listing.OrderByDescending(i => i.LastWriteTimeUtc).ThenByDescending(i => i.Name, StringComparer.Ordinal).Select(i => i.Name), files, keep))
             {
-                await client.DeleteFileAsync(old.FullName, ct);
+                await client.DeleteFileAsync(dir + "/" + old, ct);
                 deleted++;
             }
         }
@@ -194,10 +206,10 @@ public class RemoteUploadService
         }
         var deleted = 0;
         if (keep > 0)
-            foreach (var old in new DirectoryInfo(dir).GetFiles().OrderByDescending(i => i.LastWriteTimeUtc)
-                         .ThenByDescending(i => i.Name, StringComparer.Ordinal).Skip(keep))
+            foreach (var old in OldSets(new DirectoryInfo(dir).GetFiles().OrderByDescending(i => i.LastWriteTimeUtc)
+                         .ThenByDescending(i => i.Name, StringComparer.Ordinal).Select(i => i.Name), files, keep))
             {
-                old.Delete();
+                File.Delete(Path.Combine(dir, old));
                 deleted++;
             }
         return (bytes, deleted);

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
 using BackupManager.Core.Licensing;
@@ -73,9 +74,11 @@ public class VmBackupRunner
         return new VmResult(false, reason);
     }
 
-    public VmResult Restore(VmRestoreRequest request)
+    public VmResult Restore(VmRestoreRequest request) => FromExport(request.BackupPath, export => Restore(request, export));
+
+    private VmResult Restore(VmRestoreRequest request, string export)
     {
-        var manifest = ReadManifest(request.BackupPath);
+        var manifest = ReadManifest(export);
         if (manifest is null) return new VmResult(false, Loc.T("vm.verify_no_manifest"));
         var host = Hosts.Get(request.TargetHostId ?? request.HostId);
         if (host is null || host.Type != manifest.Type) return new VmResult(false, Loc.T("vm.host_missing"));
@@ -83,14 +86,14 @@ public class VmBackupRunner
         return Run(VmOperationKind.Restore, host, name, null, run =>
         {
             run.Phase(RunPhase.Verifying, false);
-            var verified = Verify(request.BackupPath, run.Check);
+            var verified = Verify(export, run.Check);
             if (!verified.Success) throw new InvalidOperationException(verified.Error);
             var exists = ListVms(host).Any(v => v.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
             if (exists && !request.OverwriteExisting) throw new InvalidOperationException(Loc.F("vm.restore_exists", name));
             run.Phase(RunPhase.Copying, false);
             if (host.Type == HypervisorType.HyperV)
             {
-                var config = Directory.EnumerateFiles(request.BackupPath, "*.vmcx", SearchOption.AllDirectories).FirstOrDefault()
+                var config = Directory.EnumerateFiles(export, "*.vmcx", SearchOption.AllDirectories).FirstOrDefault()
                     ?? throw new InvalidOperationException(Loc.T("vm.verify_no_manifest"));
                 new HyperVClient(host).Import(config, name, request, exists, run.Check);
             }
@@ -101,7 +104,7 @@ public class VmBackupRunner
                 long done = 0, total = manifest.Files.Sum(f => f.Size);
                 foreach (var file in manifest.Files)
                 {
-                    using (var source = File.OpenRead(Path.Combine(request.BackupPath, file.Path))) client.Upload(vmId, file.Path, source);
+                    using (var source = File.OpenRead(Path.Combine(export, file.Path))) client.Upload(vmId, file.Path, source);
                     run.Progress(done += file.Size, total);
                 }
                 if (request.PowerOnAfterRestore) client.PowerOn(vmId);
@@ -112,7 +115,26 @@ public class VmBackupRunner
     }
 
     /// <summary>Checks every file of an export against the sizes and SHA-256 hashes in its manifest.</summary>
-    public VmResult Verify(string backupPath) => Verify(backupPath, null);
+    public VmResult Verify(string backupPath) => FromExport(backupPath, export => Verify(export, null) with { BackupPath = backupPath });
+
+    /// <summary>Runs <paramref name="work"/> on the export at <paramref name="backupPath"/>; an archive is first extracted into a folder beside it, removed afterwards.</summary>
+    private VmResult FromExport(string backupPath, Func<string, VmResult> work)
+    {
+        if (!File.Exists(backupPath)) return work(backupPath);
+        var archive = Regex.Replace(backupPath, @"(\.\d{3})?(\.enc)?$", "");
+        var folder = Path.Combine(Path.GetDirectoryName(backupPath)!, "extract-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!, Path.GetFileName(archive) + "*");
+            var password = _settings.Compression.PasswordProtected ? _settings.Compression.Password : null;
+            _archives.ExtractAsync(parts, password, folder, CancellationToken.None).GetAwaiter().GetResult();
+            return work(Directory.EnumerateDirectories(folder).FirstOrDefault() ?? folder);
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
 
     private static VmResult Verify(string backupPath, Action? check)
     {
