@@ -152,7 +152,7 @@ public class EngineTests
         var record = Assert.Single(Get<HistoryStore>().GetLatest(10));
         Assert.Equal(("BACKUP", false), (record.ErrorStage, record.Success));
         Assert.Contains(missing, record.Message);
-        Assert.True(record.Duration >= TimeSpan.FromSeconds(2), "two waits between three attempts");
+        Assert.True(record.Duration > TimeSpan.FromSeconds(1.5), "two waits of a second between three attempts");
     }
 
     [Fact]

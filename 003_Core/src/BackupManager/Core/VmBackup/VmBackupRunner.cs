@@ -127,7 +127,8 @@ public class VmBackupRunner
         {
             var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!, Path.GetFileName(archive) + "*");
             var password = _settings.Compression.PasswordProtected ? _settings.Compression.Password : null;
-            _archives.ExtractAsync(parts, password, folder, CancellationToken.None).GetAwaiter().GetResult();
+            try { _archives.ExtractAsync(parts, password, folder, CancellationToken.None).GetAwaiter().GetResult(); }
+            catch (Exception ex) { return new VmResult(false, ex.Message); } // a damaged archive or a wrong password
             return work(Directory.EnumerateDirectories(folder).FirstOrDefault() ?? folder);
         }
         finally
