@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using BackupManager.Core.Localization;
 using BackupManager.Core.Models;
 
@@ -55,6 +56,9 @@ public class ArchiveService
         foreach (var file in files) encrypted.Add(await BackupEncryption.EncryptFileAsync(file, _settings.Security.Password, ct));
         return encrypted;
     }
+
+    /// <summary>The archive that one of <see cref="CreateAsync"/>'s files belongs to: its path without the part number and ".enc".</summary>
+    public static string ArchiveOf(string file) => Regex.Replace(file, @"(\.\d{3})?(\.enc)?$", "", RegexOptions.IgnoreCase);
 
     /// <summary>
     /// Reads back what <see cref="CreateAsync"/> made: decrypts ".enc" files with the Security password, then unpacks

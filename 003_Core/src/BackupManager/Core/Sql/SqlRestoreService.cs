@@ -28,7 +28,7 @@ public class SqlRestoreService
         if (!Directory.Exists(folder)) throw new DirectoryNotFoundException(Loc.F("restore.folder_missing", folder));
         await using var connection = await new SqlServerHelper(db).OpenAsync("master", ct);
         var found = new List<RestoreBackupFile>();
-        var groups = Directory.GetFiles(folder).GroupBy(f => Regex.Replace(f, @"(\.\d{3})?(\.enc)?$", "", RegexOptions.IgnoreCase))
+        var groups = Directory.GetFiles(folder).GroupBy(ArchiveService.ArchiveOf)
             .Where(g => IsBackup(g.Key) || Regex.IsMatch(g.Key, @"\.(zip|7z)$", RegexOptions.IgnoreCase))
             .OrderBy(g => g.Count() == 1 && g.Single() == g.Key && IsBackup(g.Key) ? 0 : 1).ThenBy(g => g.Key, StringComparer.Ordinal);
         foreach (var group in groups)

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using BackupManager.Core.Compression;
 using BackupManager.Core.Config;
 using BackupManager.Core.Licensing;
@@ -121,11 +120,11 @@ public class VmBackupRunner
     private VmResult FromExport(string backupPath, Func<string, VmResult> work)
     {
         if (!File.Exists(backupPath)) return work(backupPath);
-        var archive = Regex.Replace(backupPath, @"(\.\d{3})?(\.enc)?$", "");
+        var archive = ArchiveService.ArchiveOf(backupPath);
         var folder = Path.Combine(Path.GetDirectoryName(backupPath)!, "extract-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!, Path.GetFileName(archive) + "*");
+            var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!).Where(f => ArchiveService.ArchiveOf(f) == archive).ToList();
             var password = _settings.Compression.PasswordProtected ? _settings.Compression.Password : null;
             try { _archives.ExtractAsync(parts, password, folder, CancellationToken.None).GetAwaiter().GetResult(); }
             catch (Exception ex) { return new VmResult(false, ex.Message); } // a damaged archive or a wrong password
