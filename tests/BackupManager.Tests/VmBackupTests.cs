@@ -158,7 +158,9 @@ public class VmBackupTests
 
         Assert.True(result.Success, result.Error);
         Assert.Equal(disk, File.ReadAllBytes(Path.Combine(HyperVRoot, request.NewName, "Virtual Hard Disks", job.VmName + ".vhdx")));
-        Assert.True(services.GetRequiredService<VmBackupService>().Verify(archive).Success);
+        var spelledApart = Path.GetDirectoryName(archive) + new string(Path.DirectorySeparatorChar, 2) + Path.GetFileName(archive);
+        var verified = services.GetRequiredService<VmBackupService>().Verify(spelledApart);
+        Assert.True(verified.Success, verified.Error);
         Assert.Equal(new[] { archive }, Directory.GetFileSystemEntries(Path.GetDirectoryName(archive)!));
     }
 

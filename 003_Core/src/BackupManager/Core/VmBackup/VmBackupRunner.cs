@@ -124,7 +124,8 @@ public class VmBackupRunner
         var folder = Path.Combine(Path.GetDirectoryName(backupPath)!, "extract-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!).Where(f => ArchiveService.ArchiveOf(f) == archive).ToList();
+            var name = Path.GetFileName(archive);
+            var parts = Directory.GetFiles(Path.GetDirectoryName(archive)!).Where(f => ArchiveService.ArchiveOf(Path.GetFileName(f)) == name).ToList();
             var password = _settings.Compression.PasswordProtected ? _settings.Compression.Password : null;
             try { _archives.ExtractAsync(parts, password, folder, CancellationToken.None).GetAwaiter().GetResult(); }
             catch (Exception ex) { return new VmResult(false, ex.Message); } // a damaged archive or a wrong password
