@@ -500,6 +500,9 @@ public sealed class VmBackupViewModel : ViewModelBase
                 OnPropertyChanged(nameof(IsStep1));
                 OnPropertyChanged(nameof(IsStep2));
                 OnPropertyChanged(nameof(IsStep3));
+                OnPropertyChanged(nameof(Step0Done));
+                OnPropertyChanged(nameof(Step1Done));
+                OnPropertyChanged(nameof(Step2Done));
                 OnPropertyChanged(nameof(IsFirstStep));
                 OnPropertyChanged(nameof(IsLastStep));
                 OnPropertyChanged(nameof(CanGoBack));
@@ -520,6 +523,9 @@ public sealed class VmBackupViewModel : ViewModelBase
     public bool IsStep1 => CurrentStep == 1;
     public bool IsStep2 => CurrentStep == 2;
     public bool IsStep3 => CurrentStep == 3;
+    public bool Step0Done => CurrentStep > 0;
+    public bool Step1Done => CurrentStep > 1;
+    public bool Step2Done => CurrentStep > 2;
 
     public bool IsLastStep => CurrentStep == JobStepCount - 1;
     public bool IsFirstStep => CurrentStep == 0;
@@ -1734,11 +1740,13 @@ public sealed class VmBackupViewModel : ViewModelBase
     public bool HasHosts => Hosts.Count > 0;
     public bool HasVms => Vms.Count > 0;
     public bool HasJobs => Jobs.Count > 0;
+    public bool HasBackups => History.Any(h => h.CanRestore);
 
     private void NotifyReadiness()
     {
         OnPropertyChanged(nameof(HasHosts));
         OnPropertyChanged(nameof(HasVms));
         OnPropertyChanged(nameof(HasJobs));
+        OnPropertyChanged(nameof(HasBackups));
     }
 }
