@@ -117,4 +117,20 @@ public class SealedLogTests
         File.WriteAllLines(file, new[] { lines[0], Convert.ToBase64String(bytes) });
         Assert.ThrowsAny<CryptographicException>(() => SealedLogReader.ReadLines(file, owner).ToList());
     }
+
+    [Fact]
+    public void The_owner_key_file_unlocks_the_console_and_its_public_half_alone_does_not()
+    {
+        var access = new BackupManager.WPF.Services.OwnerAccess();
+        var publicOnly = Path.Combine(Path.GetTempPath(), $"owner-public-{Guid.NewGuid():N}.pem");
+        File.WriteAllText(publicOnly, OwnerLogKey.PublicPem);
+
+        Assert.False(access.TryUnlock(publicOnly, out var error));
+        Assert.False(access.IsUnlocked);
+        Assert.NotEmpty(error);
+
+        Assert.True(access.TryUnlock(Path.Combine(AppContext.BaseDirectory, "owner-key.pem"), out _));
+        Assert.True(access.IsUnlocked);
+        AppLog.Shutdown();
+    }
 }

@@ -22,6 +22,7 @@ public sealed class OwnerAccess
     public bool TryUnlock(string pemPath, out string error)
     {
         error = string.Empty;
+        RSA? candidate = null;
         try
         {
             var builtInPublic = OwnerLogKey.PublicPem;
@@ -43,14 +44,25 @@ public sealed class OwnerAccess
             builtIn.ImportFromPem(builtInPublic.AsSpan());
 
             // Not in a using block: on success, ownership passes to _privateKey. On mismatch it is
-            // disposed here.
-            var candidate = RSA.Create();
+            // disposed here, on a failure in the catch below.
+            candidate = RSA.Create();
             candidate.ImportFromPem(File.ReadAllText(pemPath).AsSpan());
             if (!builtIn.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(candidate.ExportSubjectPublicKeyInfo()))
             {
                 candidate.Dispose();
                 error = "This key does not match the owner key of this app.";
                 BackupManager.Core.Logging.AppLog.Warn("desktop.login.failed", null, new { reason = "owner key mismatch" }, null);
+                return false;
+            }
+
+            // The built-in public key matches too: the file must also hold the private half, which
+            // exporting the private parameters proves.
+            try { candidate.ExportParameters(true); }
+            catch (CryptographicException)
+            {
+                candidate.Dispose();
+                error = "This key file holds no private key.";
+                BackupManager.Core.Logging.AppLog.Warn("desktop.login.failed", null, new { reason = "owner key without private part" }, null);
                 return false;
             }
 
@@ -64,7 +76,8 @@ public sealed class OwnerAccess
         catch (Exception ex)
         {
             // Any failure, such as an unreadable file or malformed PEM, comes back as false plus
-            // the exception message rather than a throw.
+            // the exception message rather than a throw; a key not yet handed on is disposed.
+            if (!ReferenceEquals(candidate, _privateKey)) candidate?.Dispose();
             error = ex.Message;
             return false;
         }

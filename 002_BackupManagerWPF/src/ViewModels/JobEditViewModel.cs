@@ -103,7 +103,7 @@ public class JobEditViewModel : ViewModelBase
         _useAlternateSaveCredentials = _job.UseAlternateSaveCredentials;
         _saveUsername = _job.SaveUsername ?? "";
         _savePassword = _job.SavePassword ?? "";
-        { var __users = _settingsStore.Load().NetworkUsers ?? new List<NetworkCredentialProfile>();  var __opts = new List<NetworkUserOption> { new NetworkUserOption(Guid.Empty, Loc.T("jobedit.netuser_none")) }; foreach (var u in __users) __opts.Add(new NetworkUserOption(u.Id, u.Name)); NetworkUserOptions = __opts;  _selectedNetworkUserId = _job.SaveCredentialId ?? Guid.Empty; _networkUserMode = _job.SaveCredentialId != null || __users.Count > 0 ? "list" : "manual"; }
+        { var __users = _settingsStore.Load().NetworkUsers ?? new List<NetworkCredentialProfile>();  var __opts = new List<NetworkUserOption> { new NetworkUserOption(Guid.Empty, Loc.T("jobedit.netuser_none")) }; foreach (var u in __users) __opts.Add(new NetworkUserOption(u.Id, u.Name)); NetworkUserOptions = __opts;  _selectedNetworkUserId = _job.SaveCredentialId ?? Guid.Empty; _networkUserMode = _job.SaveCredentialId != null || (__users.Count > 0 && !_job.UseAlternateSaveCredentials) ? "list" : "manual"; }
         _retryOnFailure = _job.RetryOnFailure;
         // A stored 0 retry count is shown as 3.
         _maxRetryAttempts = _job.MaxRetryAttempts == 0 ? 3 : _job.MaxRetryAttempts;
@@ -310,15 +310,15 @@ public class JobEditViewModel : ViewModelBase
         try
         {
             string? user = null, pass = null;
-            // Credentials are chosen in this order: a non-blank alternate username first, then the
-            // selected list profile, then the global share credentials. A selected profile id that
-            // no longer exists in settings leaves user and pass null.
-            if (UseAlternateSaveCredentials && !string.IsNullOrWhiteSpace(AltSaveUsername))
+            // Credentials are chosen as Save keeps them: in manual mode a non-blank alternate username,
+            // in list mode the selected profile, else the global share credentials. A selected
+            // profile id that no longer exists in settings leaves user and pass null.
+            if (IsNetworkUserManual && UseAlternateSaveCredentials && !string.IsNullOrWhiteSpace(AltSaveUsername))
             {
                 user = AltSaveUsername;
                 pass = AltSavePassword;
             }
-            else if (SelectedNetworkUserId is Guid id && id != Guid.Empty)
+            else if (IsNetworkUserFromList && SelectedNetworkUserId is Guid id && id != Guid.Empty)
             {
                 var nu = settings.NetworkUsers?.FirstOrDefault(x => x.Id == id);
                 user = nu?.Username;

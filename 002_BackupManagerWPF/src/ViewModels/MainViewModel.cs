@@ -213,6 +213,9 @@ public class MainViewModel : ViewModelBase
         }
         else
         {
+            // The menu and title go back to where the constructor leaves them for no allowed page.
+            SelectedKey = string.Empty;
+            PageTitle = Loc.T("main.title_dashboard");
             CurrentView = Loc.T("main.no_access");
         }
 

@@ -155,13 +155,14 @@ public class OperationsViewModel : ViewModelBase
         // cleared.
         var visible = snapshots.Where(s => !_dismissed.Contains(s.RunId)).ToList();
 
+        var previous = _all.ToList();
         _all.Clear();
         foreach (var snapshot in visible)
         {
-            // Existing instances are reused so bound rows keep their object. The _all lookup only
-            // sees items added earlier in this pass, since _all was cleared above.
+            // Existing instances are reused so bound rows keep their object, and runs the filter
+            // hides keep theirs through the previous pass's list.
             var existing = Items.FirstOrDefault(i => i.RunId == snapshot.RunId)
-                          ?? _all.FirstOrDefault(i => i.RunId == snapshot.RunId);
+                          ?? previous.FirstOrDefault(i => i.RunId == snapshot.RunId);
             if (existing == null)
             {
                 existing = new RunItemViewModel(snapshot, _store, () => CanControl, Dismiss);

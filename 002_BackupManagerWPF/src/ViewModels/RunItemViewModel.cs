@@ -468,10 +468,10 @@ public sealed class RunItemViewModel : ViewModelBase
                         ? "done"
                         : i == currentIndex
                             // "current" must never stay green on a dead run: a
-                            // Cancelled or Failed run marks the phase it was in
-                            // as "failed"; any other inactive run shows it as
+                            // stale, Cancelled or Failed run marks the phase it was
+                            // in as "failed"; any other inactive run shows it as
                             // "pending".
-                            ? (s.IsActive ? "current" : s.State == RunState.Cancelled || s.State == RunState.Failed ? "failed" : "pending")
+                            ? (s.IsActive && !s.IsStale ? "current" : s.IsStale || s.State == RunState.Cancelled || s.State == RunState.Failed ? "failed" : "pending")
                             : "pending";
         }
     }

@@ -466,6 +466,12 @@ public class UsersViewModel : ViewModelBase
         }
 
         _userService.DeleteUser(user.Id);
+        _userService.LogActivity(
+            _currentUserContext.User?.Id,
+            _currentUserContext.User?.Username ?? string.Empty,
+            "UserDeleted",
+            Loc.F("users.deleted_log", user.Username),
+            true);
         Refresh();
         RefreshActivityLog();
     }

@@ -846,11 +846,12 @@ public sealed class VmBackupViewModel : ViewModelBase
         if (SelectedJob == null || RunInProgress)
             return;
         var id = SelectedJob.Id;
-        var job = await Task.Run(() => _service.Jobs.GetAll().FirstOrDefault(j => j.Id == id));
-        if (job == null) return;
+        // Set before the lookup is awaited, so a second click meanwhile finds the run in progress.
         RunInProgress = true;
         try
         {
+            var job = await Task.Run(() => _service.Jobs.GetAll().FirstOrDefault(j => j.Id == id));
+            if (job == null) return;
             var result = await Task.Run(() => _service.Backup(job));
             Show(result.Success ? Loc.T("vm.backup_ok") : result.Error ?? Loc.T("vm.backup_fail"), result.Success);
         }
@@ -985,10 +986,12 @@ public sealed class VmBackupViewModel : ViewModelBase
 
         try
         {
-            // The command PowerShell runs. An already-member user is reported as
+            // The command PowerShell runs. The member is this process's user, named here: the elevated
+            // shell may run as another (administrator) account. An already-member user is reported as
             // success rather than an error, keeping the result easy to read.
+            var member = (Environment.UserDomainName + "\\" + Environment.UserName).Replace("'", "''");
             var command =
-                "try { Add-LocalGroupMember -Group 'Hyper-V Administrators' -Member $env:USERNAME -ErrorAction Stop; 'ADDED' } " +
+                "try { Add-LocalGroupMember -Group 'Hyper-V Administrators' -Member '" + member + "' -ErrorAction Stop; 'ADDED' } " +
                 "catch { if ($_.Exception.Message -match 'already') { 'ALREADY' } else { throw } }";
 
             var psi = new ProcessStartInfo("powershell.exe")

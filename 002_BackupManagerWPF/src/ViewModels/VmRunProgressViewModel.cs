@@ -162,13 +162,14 @@ public sealed class VmRunProgressViewModel : ViewModelBase
         // Nothing has changed since the last applied row — just keep an actively-animating
         // elapsed timer's wall-clock fresh (it's derived from Now at render time, not stored).
         // Deliberately does NOT re-check CanPause/CanResume/CanCancel here: those are derived
-        // purely from s.State/s.IsActive/s.IsStale/s.CanPause, every one of which feeds
-        // s.UpdatedUtc (RunStatusStore stamps it on both insert and update — and RecordAsync/
-        // NotifyStateChangedAsync are only ever called on a real change), so an unchanged
-        // UpdatedUtc means every value those three depend on is unchanged too. Re-deriving and
+        // purely from s.State/s.IsActive/s.IsStale/s.CanPause. All but IsStale feed s.UpdatedUtc
+        // (RunStatusStore stamps it on both insert and update — and RecordAsync/
+        // NotifyStateChangedAsync are only ever called on a real change); IsStale is worked out at
+        // each read from UpdatedUtc's age, so it is compared too. An unchanged UpdatedUtc and
+        // IsStale mean every value those three depend on is unchanged too. Re-deriving and
         // re-raising CanExecuteChanged unconditionally (as the previous version did) re-evaluated
         // bindings on all three buttons every tick even while nothing about progress had changed.
-        if (s is not null && _lastApplied is not null && _lastApplied.UpdatedUtc == s.UpdatedUtc)
+        if (s is not null && _lastApplied is not null && _lastApplied.UpdatedUtc == s.UpdatedUtc && _lastApplied.IsStale == s.IsStale)
         {
             if (s.IsActive && !s.IsStale)
                 ElapsedText = MonitorFormat.Duration(DateTime.UtcNow - s.StartedUtc);
@@ -288,6 +289,6 @@ public sealed class VmRunProgressViewModel : ViewModelBase
         _store.SendCommand(_runId, command);
         // reflect immediately rather than waiting for the next poll tick
         CanPause = CanResume = CanCancel = false;
-        RelayCommand.RaiseCanExecuteChanged();
+        RaiseIfControlChanged();
     }
 }

@@ -107,9 +107,10 @@ public partial class DocsDialogWindow : Window
             // sharp at 200% scaling without decoding the full-size image.
             bitmap.DecodePixelWidth = 128;
             bitmap.EndInit();
-            // Freezing makes the bitmap read-only and shareable across threads. Any exception up
-            // to here is swallowed below and yields no cover.
-            bitmap.Freeze();
+            // Freezing makes the bitmap read-only and shareable across threads. A remote image
+            // still downloading cannot be frozen and is shown as it arrives. Any exception up to
+            // here is swallowed below and yields no cover.
+            if (bitmap.CanFreeze) bitmap.Freeze();
 
             return new Border
             {

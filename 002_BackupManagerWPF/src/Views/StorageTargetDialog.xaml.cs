@@ -133,6 +133,8 @@ public partial class StorageTargetDialog : Window
 		{
 			SaveButton.IsEnabled = false;
 			DisableButton.IsEnabled = false;
+			DriveConnectButton.IsEnabled = false;
+			DriveDisconnectButton.IsEnabled = false;
 			ShowStatus(Loc.T("storage_target.view_only"), Kind.Warning);
 		}
 		// Clear this only after every field is filled: setting UseSftpCheck above raises its
