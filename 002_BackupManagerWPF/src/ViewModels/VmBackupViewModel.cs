@@ -1,8 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using BackupManager.Core.Licensing;
@@ -643,10 +641,10 @@ public sealed class VmBackupViewModel : ViewModelBase
     {
         if (!IsLastStep)
         {
-            var step = ValidateJobStep(CurrentStep);
-            if (!string.IsNullOrEmpty(step))
+            var error = ValidateJobStep(CurrentStep);
+            if (!string.IsNullOrEmpty(error))
             {
-                ValidationError = step;
+                ValidationError = error;
                 return;
             }
 
@@ -1199,8 +1197,8 @@ public sealed class VmBackupViewModel : ViewModelBase
 
     private async Task AddHostAsync()
     {
-        var isLocalVmware = HostType == HypervisorType.Vmware;
-        if (string.IsNullOrWhiteSpace(HostName) || (isLocalVmware && string.IsNullOrWhiteSpace(HostAddress)))
+        var isVmware = HostType == HypervisorType.Vmware;
+        if (string.IsNullOrWhiteSpace(HostName) || (isVmware && string.IsNullOrWhiteSpace(HostAddress)))
         {
             Show(Loc.T("vm.host_required"), false);
             return;
@@ -1237,8 +1235,8 @@ public sealed class VmBackupViewModel : ViewModelBase
         Busy = true;
         try
         {
-            var ok = await Task.Run(() => _service.TestConnection(host));
-            Show(ok != null ? Loc.T("vm.test_ok") : (host.LastError ?? Loc.T("vm.test_fail")), ok != null);
+            var vmCount = await Task.Run(() => _service.TestConnection(host));
+            Show(vmCount != null ? Loc.T("vm.test_ok") : (host.LastError ?? Loc.T("vm.test_fail")), vmCount != null);
             await RefreshAsync();
         }
         catch (Exception ex)

@@ -10,14 +10,11 @@ using BackupManager.WPF.Common;
 namespace BackupManager.WPF.ViewModels;
 
 /// <summary>
-/// "Screen 3" of the plan (per user override: a "Live progress" TAB on the VM page rather than
-/// a separate window) — watches the one ACTIVE run (persisted to the run-status DB by
-/// RunCoordinator), shows phase/percent/size/remaining/speed/ETA/elapsed, and drives the
+/// The "Live progress" tab on the VM page — watches the newest VM run (persisted to the
+/// run-status DB), shows phase/percent/size/remaining/speed/ETA/elapsed, and drives the
 /// monitored VM job's pause / resume / cancel-checkpoint buttons via the DB's command channel.
 ///
-/// RunStatusStore (v3/P5) already enforces one-row-per-owner-per-kind via a unique index (issue
-/// 8), so there is at most one active VM run at a time — this no longer picks "the most recently
-/// changed row" out of a whole table. Polled once a second, capped by <see cref="RecentWindow"/>
+/// Polled once a second, capped by <see cref="RecentWindow"/>
 /// so a stale/completed run doesn't linger on the tab.
 /// </summary>
 public sealed class VmRunProgressViewModel : ViewModelBase
@@ -72,7 +69,7 @@ public sealed class VmRunProgressViewModel : ViewModelBase
     public RelayCommand ResumeCommand { get; }
     public RelayCommand CancelCommand { get; }
 
-    /// <summary>Static hint text shown under a disabled pause button — see C#-VM-02.</summary>
+    /// <summary>Static hint text shown under a disabled pause button.</summary>
     public string PauseUnavailableText { get; } = Loc.T("vm.pause_unavailable");
 
     public bool HasRun { get => _hasRun; private set => SetProperty(ref _hasRun, value); }
@@ -163,12 +160,10 @@ public sealed class VmRunProgressViewModel : ViewModelBase
         // elapsed timer's wall-clock fresh (it's derived from Now at render time, not stored).
         // Deliberately does NOT re-check CanPause/CanResume/CanCancel here: those are derived
         // purely from s.State/s.IsActive/s.IsStale/s.CanPause. All but IsStale feed s.UpdatedUtc
-        // (RunStatusStore stamps it on both insert and update — and RecordAsync/
-        // NotifyStateChangedAsync are only ever called on a real change); IsStale is worked out at
+        // (RunStatusStore stamps it on both insert and update); IsStale is worked out at
         // each read from UpdatedUtc's age, so it is compared too. An unchanged UpdatedUtc and
-        // IsStale mean every value those three depend on is unchanged too. Re-deriving and
-        // re-raising CanExecuteChanged unconditionally (as the previous version did) re-evaluated
-        // bindings on all three buttons every tick even while nothing about progress had changed.
+        // IsStale mean every value those three depend on is unchanged too, so the buttons'
+        // bindings are not re-evaluated every tick while nothing about progress has changed.
         if (s is not null && _lastApplied is not null && _lastApplied.UpdatedUtc == s.UpdatedUtc && _lastApplied.IsStale == s.IsStale)
         {
             if (s.IsActive && !s.IsStale)
@@ -205,10 +200,9 @@ public sealed class VmRunProgressViewModel : ViewModelBase
 
         // A Failed run keeps its real phase name, so the user sees where it stopped. Every other
         // inactive state shows "finished".
-        var phase = !isActive && s.State != RunState.Failed
+        PhaseText = !isActive && s.State != RunState.Failed
             ? Loc.T("monitor.phase_finished")
             : Loc.T("monitor.phase_" + s.Phase.ToString().ToLowerInvariant());
-        PhaseText = phase;
 
         DetailText = isActive ? (s.Detail ?? "") : "";
 
@@ -241,11 +235,11 @@ public sealed class VmRunProgressViewModel : ViewModelBase
         SpeedText = isActive ? MonitorFormat.Speed(s.SpeedBytesPerSec) : "—";
         // When bytes done reach the total but the run is still active, ETA shows "finishing"
         // instead of a number.
-        var mathTotalDone = s.BytesTotal > 0 && s.BytesDone >= s.BytesTotal;
+        var allBytesDone = s.BytesTotal > 0 && s.BytesDone >= s.BytesTotal;
         EtaText = isActive
             ? (s.State == RunState.Paused
                 ? Loc.T("monitor.state_paused")
-                : (mathTotalDone ? Loc.T("monitor.eta_finishing") : MonitorFormat.Eta(s.EtaSeconds)))
+                : (allBytesDone ? Loc.T("monitor.eta_finishing") : MonitorFormat.Eta(s.EtaSeconds)))
             : "—";
 
         // Active runs measure elapsed time up to now. Ended runs measure up to their last status
