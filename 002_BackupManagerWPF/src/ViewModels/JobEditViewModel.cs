@@ -103,7 +103,7 @@ public class JobEditViewModel : ViewModelBase
         _useAlternateSaveCredentials = _job.UseAlternateSaveCredentials;
         _saveUsername = _job.SaveUsername ?? "";
         _savePassword = _job.SavePassword ?? "";
-        { var __users = _settingsStore.Load().NetworkUsers ?? new List<NetworkCredentialProfile>();  var __opts = new List<NetworkUserOption> { new NetworkUserOption(Guid.Empty, Loc.T("jobedit.netuser_none")) }; foreach (var u in __users) __opts.Add(new NetworkUserOption(u.Id, u.Name)); NetworkUserOptions = __opts;  _selectedNetworkUserId = _job.SaveCredentialId ?? Guid.Empty; _networkUserMode = _job.SaveCredentialId != null || (__users.Count > 0 && !_job.UseAlternateSaveCredentials) ? "list" : "manual"; }
+        { var networkUsers = _settingsStore.Load().NetworkUsers ?? new List<NetworkCredentialProfile>();  var options = new List<NetworkUserOption> { new NetworkUserOption(Guid.Empty, Loc.T("jobedit.netuser_none")) }; foreach (var u in networkUsers) options.Add(new NetworkUserOption(u.Id, u.Name)); NetworkUserOptions = options;  _selectedNetworkUserId = _job.SaveCredentialId ?? Guid.Empty; _networkUserMode = _job.SaveCredentialId != null || (networkUsers.Count > 0 && !_job.UseAlternateSaveCredentials) ? "list" : "manual"; }
         _retryOnFailure = _job.RetryOnFailure;
         // A stored 0 retry count is shown as 3.
         _maxRetryAttempts = _job.MaxRetryAttempts == 0 ? 3 : _job.MaxRetryAttempts;
@@ -1206,7 +1206,7 @@ public class JobEditViewModel : ViewModelBase
         ScheduleType.Manual => Loc.T("jobedit.schedule.manual.desc"),
         ScheduleType.Interval => string.Format(Loc.T("jobedit.schedule.interval.review"), IntervalMinutes),
         ScheduleType.Daily => string.Format(Loc.T("jobedit.schedule.daily.review"), DailyTimeText),
-        ScheduleType.Weekly => (Loc.F("jobedit.schedule.weekly.review", DayName(WeeklyDay), DailyTimeText) ?? ""),
+        ScheduleType.Weekly => Loc.F("jobedit.schedule.weekly.review", DayName(WeeklyDay), DailyTimeText),
         _ => ScheduleType.ToString()
     };
 
@@ -1315,15 +1315,15 @@ public class JobEditViewModel : ViewModelBase
         }
         else
         {
-            var __dsts = new List<RemoteDestination>();
+            var destinations = new List<RemoteDestination>();
             // One FTP checkbox stands for both FtpMain and FtpRetention. Both are written here,
             // and the constructor ticks the box if either one is present.
-            if (UploadFtp) { __dsts.Add(RemoteDestination.Ftp); __dsts.Add(RemoteDestination.FtpRetention); }
-            if (UploadShare) __dsts.Add(RemoteDestination.Share);
-            if (UploadCompanyCloud) __dsts.Add(RemoteDestination.CompanyCloud);
-            if (UploadPrivateCloud) __dsts.Add(RemoteDestination.PrivateCloud);
-            if (UploadGoogleDrive) __dsts.Add(RemoteDestination.GoogleDrive);
-            _job.AllowedUploadDestinations = __dsts;
+            if (UploadFtp) { destinations.Add(RemoteDestination.Ftp); destinations.Add(RemoteDestination.FtpRetention); }
+            if (UploadShare) destinations.Add(RemoteDestination.Share);
+            if (UploadCompanyCloud) destinations.Add(RemoteDestination.CompanyCloud);
+            if (UploadPrivateCloud) destinations.Add(RemoteDestination.PrivateCloud);
+            if (UploadGoogleDrive) destinations.Add(RemoteDestination.GoogleDrive);
+            _job.AllowedUploadDestinations = destinations;
         }
         _job.ShrinkLogBeforeBackup = ShrinkLogBeforeBackup;
         _job.UseCustomBackupPath = UseCustomBackupPath;
@@ -1361,7 +1361,7 @@ public class JobEditViewModel : ViewModelBase
             : null;
         // Must run after every field above is copied, because the next run is computed from the
         // updated _job. Manual jobs get no next run.
-        _job.NextRun = _job.ScheduleType == ScheduleType.Manual ? (DateTime?)null : ScheduleCalculator.CalculateNextRun(_job);
+        _job.NextRun = _job.ScheduleType == ScheduleType.Manual ? null : ScheduleCalculator.CalculateNextRun(_job);
 
         RequestClose?.Invoke(true);
     }
