@@ -277,9 +277,7 @@ public class RestoreViewModel : ViewModelBase
                 string.Equals(f.DatabaseName, DatabaseName, StringComparison.OrdinalIgnoreCase)))
                 Files.Add(file);
             AppendLog(Loc.F("restore.found_files", Files.Count, DatabaseName,
-                Files.Count(f => f.Kind == RestoreFileKind.Full),
-                Files.Count(f => f.Kind == RestoreFileKind.Differential),
-                Files.Count(f => f.Kind == RestoreFileKind.Log)));
+                FullCount, DiffCount, LogCount));
             if (Files.Count > 0) Preview();
         }
         catch (Exception ex)
@@ -333,7 +331,6 @@ public class RestoreViewModel : ViewModelBase
             PlanIsValid = false;
             PlanSummary = Loc.T("license.pitr_not_licensed");
             PlanWarning = "";
-            PlanSteps.Clear();
             return;
         }
 

@@ -68,8 +68,8 @@ public sealed class RunItemViewModel : ViewModelBase
     /// </summary>
     private RunSnapshot _snapshot;
 
-    // What the elapsed/ETA figures were extrapolated from when a pause/cancel
-    // command was last sent. See Send()/Apply() for why this matters.
+    // The run's state when a pause/cancel command was last sent.
+    // See Send()/Update() for why this matters.
     private RunState _stateAtCommand;
 
     // Raw 0..100 percent, or a negative value when indeterminate (job total
