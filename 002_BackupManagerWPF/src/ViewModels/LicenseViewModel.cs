@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
 using BackupManager.Core.Licensing;

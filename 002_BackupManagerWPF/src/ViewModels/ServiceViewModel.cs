@@ -222,9 +222,9 @@ public class ServiceViewModel : ViewModelBase
 
             // Drops build metadata and then the pre-release suffix, e.g. "1.4.2-beta+abc123" gives
             // "1.4.2".
-            var trimWhole = raw.Split('+')[0].Trim();
-            var dash = trimWhole.IndexOf('-');
-            return dash >= 0 ? trimWhole[..dash] : trimWhole;
+            var withoutMetadata = raw.Split('+')[0].Trim();
+            var dash = withoutMetadata.IndexOf('-');
+            return dash >= 0 ? withoutMetadata[..dash] : withoutMetadata;
         }
         catch
         {
@@ -255,8 +255,7 @@ public class ServiceViewModel : ViewModelBase
 
     public void Refresh(object? o = null)
     {
-        var s = _settingsService.Get();
-        State = _serviceManager.GetStatus(s.ServiceName);
+        State = _serviceManager.GetStatus(_settingsService.Get().ServiceName);
         OnPropertyChanged(nameof(ServiceExePath));
         OnPropertyChanged(nameof(ServiceName));
         OnPropertyChanged(nameof(ServiceExeExists));

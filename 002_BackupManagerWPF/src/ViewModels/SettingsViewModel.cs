@@ -24,8 +24,8 @@ public class SettingsViewModel : ViewModelBase
     private readonly BackupManager.Core.Licensing.LicenseService _licenseService;
     private readonly BackupManager.Core.History.HistoryStore _historyStore;
     private readonly CloseBehaviorService _closeBehaviorService;
-    private readonly BackupManager.Core.Notifications.NotificationConfigService _notificationConfigService;
-    private BackupManager.Core.Notifications.NotificationBotConfig? _botConfig;
+    private readonly NotificationConfigService _notificationConfigService;
+    private NotificationBotConfig? _botConfig;
     /// <summary>
     /// The working copy that every property reads and writes. It is compared with _baseline to list
     /// the changes on Save.
@@ -44,7 +44,7 @@ public class SettingsViewModel : ViewModelBase
 
     public SettingsViewModel(ISettingsService settingsService, UserService userService, CurrentUserContext currentUserContext,
         PanelApiClient panelApiClient, BackupManager.Core.Licensing.LicenseService licenseService, BackupManager.Core.History.HistoryStore historyStore,
-        StorageTargetSettingsService storageTargets, CloseBehaviorService closeBehavior, BackupManager.Core.Notifications.NotificationConfigService notificationConfigService)
+        StorageTargetSettingsService storageTargets, CloseBehaviorService closeBehavior, NotificationConfigService notificationConfigService)
     {
         _settingsService = settingsService;
         _userService = userService;
@@ -73,7 +73,7 @@ public class SettingsViewModel : ViewModelBase
         // the dispatcher. Until it arrives, centre code and name fall back to local settings, and
         // the bot status shows the "none" text. With no Application, the value is stored without
         // any change notification.
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             var cfg = notificationConfigService.Load();
             var app = Application.Current;
@@ -399,7 +399,7 @@ public class SettingsViewModel : ViewModelBase
     private async Task RefreshBotConfigAsync()
     {
         BotRefreshResult = Loc.T("settings.sending");
-        var ok = await System.Threading.Tasks.Task.Run(() => _notificationConfigService.RefreshAsync(default));
+        var ok = await Task.Run(() => _notificationConfigService.RefreshAsync(default));
         _botConfig = _notificationConfigService.Load();
         OnPropertyChanged(nameof(BotReady));
         OnPropertyChanged(nameof(BotStatusText));
@@ -550,9 +550,9 @@ public class SettingsViewModel : ViewModelBase
     public bool StartMinimizedToTray { get => _settings.StartMinimizedToTray; set { _settings.StartMinimizedToTray = value; OnPropertyChanged(nameof(StartMinimizedToTray)); } }
 
     // رفتار دکمه X: پرسیدن / پنهان در پس‌زمینه / بسته شدن واقعی
-    public bool CloseBehaviorAsk { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == "Ask"; set { if (value) SetCloseBehavior("Ask"); } }
-    public bool CloseBehaviorTray { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == "Tray"; set { if (value) SetCloseBehavior("Tray"); } }
-    public bool CloseBehaviorExit { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == "Exit"; set { if (value) SetCloseBehavior("Exit"); } }
+    public bool CloseBehaviorAsk { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == CloseBehaviors.Ask; set { if (value) SetCloseBehavior(CloseBehaviors.Ask); } }
+    public bool CloseBehaviorTray { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == CloseBehaviors.Tray; set { if (value) SetCloseBehavior(CloseBehaviors.Tray); } }
+    public bool CloseBehaviorExit { get => CloseBehaviors.Normalize(_settings.CloseBehavior) == CloseBehaviors.Exit; set { if (value) SetCloseBehavior(CloseBehaviors.Exit); } }
 
     /// <summary>
     /// The working copy is updated even if the immediate save throws. The failure shows only in the

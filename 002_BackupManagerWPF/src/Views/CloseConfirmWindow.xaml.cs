@@ -5,6 +5,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using BackupManager.Core.Localization;
+using BackupManager.WPF.Services;
 
 namespace BackupManager.WPF.Views
 {
@@ -25,7 +26,7 @@ namespace BackupManager.WPF.Views
         /// <summary>
         /// Stays "Ask" and Remember stays false when the dialog is cancelled.
         /// </summary>
-        public string Choice { get; private set; } = "Ask";
+        public string Choice { get; private set; } = CloseBehaviors.Ask;
         public bool Remember { get; private set; }
 
         private void Finish(string choice)
@@ -39,12 +40,12 @@ namespace BackupManager.WPF.Views
 
         private void Tray_Click(object sender, RoutedEventArgs e)
         {
-            Finish("Tray");
+            Finish(CloseBehaviors.Tray);
         }
 
         private void Exit_Click(object sender, RoutedEventArgs e)
         {
-            Finish("Exit");
+            Finish(CloseBehaviors.Exit);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
@@ -62,7 +63,7 @@ namespace BackupManager.WPF.Views
         private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Clicks on header buttons or the checkbox must not start a window drag.
-            if (e.OriginalSource is DependencyObject origin && FindParentButton(origin))
+            if (e.OriginalSource is DependencyObject origin && IsInsideButtonOrCheckBox(origin))
                 return;
 
             try
@@ -74,7 +75,7 @@ namespace BackupManager.WPF.Views
             }
         }
 
-        private static bool FindParentButton(DependencyObject d)
+        private static bool IsInsideButtonOrCheckBox(DependencyObject d)
         {
             while (d is not null)
             {
