@@ -53,8 +53,7 @@ public class CloseBehaviorService
     public void Set(string behavior)
     {
         behavior = CloseBehaviors.Normalize(behavior);
-        // Don't write into _liveSettings before the store reports success — same style as
-        // AlertService.SetSinkEnabled (see its comment): a later unrelated settings save
+        // Don't write into _liveSettings before the store reports success: a later unrelated settings save
         // shouldn't silently persist a value that was never confirmed stored.
         var settings = _settingsService.Get();
         // When the value is already stored, only the live copy is synced: nothing is written and

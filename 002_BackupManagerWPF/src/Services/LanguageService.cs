@@ -7,9 +7,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BackupManager.WPF.Services;
 
 /// <summary>
-/// Applies the window-level RTL mirroring applied at startup — see C#-UI-07/08/09 for the intent
-/// and the caveat on why the window-level path is the wrong approach (overridden by Fluent
-/// Light theme implicit styles, whose own resource dictionaries merge after MainWindow.xaml's).
+/// Applies the window-level RTL mirroring at startup. Caveat: the window-level path is the wrong
+/// approach, because Fluent Light theme implicit styles override it (their own resource
+/// dictionaries merge after MainWindow.xaml's).
 /// </summary>
 public static class LanguageService
 {

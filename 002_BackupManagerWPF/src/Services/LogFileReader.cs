@@ -10,7 +10,7 @@ using BackupManager.Core.Utils;
 namespace BackupManager.WPF.Services;
 
 public record LogLine(
-    System.DateTime? Timestamp,
+    DateTime? Timestamp,
     string Level,
     string Message,
     string Raw,

@@ -4,7 +4,6 @@ using System.Drawing;               // Icon, SystemIcons
 using System.IO;
 using System.Windows;               // WPF Application (icon resource)
 using System.Windows.Forms;
-using WinForms = System.Windows.Forms;
 
 namespace BackupManager.WPF.Services;
 

@@ -23,7 +23,6 @@ public partial class DocsDialogWindow : Window
         var list = new StackPanel();
         foreach (var item in items)
         {
-            var captured = item;
             var button = new Button { Style = (Style)Resources["ArticleItem"] };
 
             var grid = new Grid();
@@ -73,7 +72,7 @@ public partial class DocsDialogWindow : Window
 
             grid.Children.Add(textPanel);
             button.Content = grid;
-            button.Click += (_, _) => OpenArticle(captured);
+            button.Click += (_, _) => OpenArticle(item);
             list.Children.Add(button);
         }
 

@@ -132,7 +132,7 @@ public partial class FeedbackWindow : Window
     {
         // Reports true only after a successful send, which is the only path that collapses
         // SendButton.
-        DialogResult = !string.Equals(SendButton.Visibility.ToString(), "Visible", StringComparison.Ordinal);
+        DialogResult = SendButton.Visibility != Visibility.Visible;
         Close();
     }
 

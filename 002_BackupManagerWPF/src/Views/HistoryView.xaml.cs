@@ -12,7 +12,7 @@ public partial class HistoryView : UserControl
         InitializeComponent();
     }
 
-    // Evidencias #7 — single click sobre una fila del histórico abre el detalle de esa
+    // Single click sobre una fila del histórico abre el detalle de esa
     // ejecución. El estilo del ListBoxItem (XAML) captura el evento a nivel de ítem para
     // que aplique también a las celdas interiores. Se evita DoubleClick: en muchos
     // hardware de supermercado un doble clic se registra como clic simple.

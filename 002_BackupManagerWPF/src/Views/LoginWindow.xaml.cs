@@ -435,7 +435,7 @@ namespace BackupManager.WPF.Views
             {
                 "support_bale" => (ContactInfo.SupportBaleUrl, Loc.T("login.bale_support"), "login.bale_bot_open_failed"),
                 "bale_bot" => (ContactInfo.BaleBotUrl, Loc.T("login.bale_bot"), "login.bale_bot_open_failed"),
-                "support_email" => ($"{ContactInfo.SupportEmailUrl}" + ContactInfo.SupportEmail, Loc.T("login.support_email"), "login.contact_open_failed"),
+                "support_email" => (ContactInfo.SupportEmailUrl + ContactInfo.SupportEmail, Loc.T("login.support_email"), "login.contact_open_failed"),
                 _ => ("", "", "")
             };
 
